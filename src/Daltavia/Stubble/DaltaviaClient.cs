@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 namespace Syvidor.Daltavia.Stubble
 {
     [ComVisible(false)]
-    public class DaltaviaClient
+    public class DaltaviaClient : IDaltavia
     {
         private const string PipeName = "syvidor.daltavia";
 

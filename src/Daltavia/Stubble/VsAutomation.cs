@@ -211,7 +211,7 @@ namespace Syvidor.Daltavia.Stubble
                     RunInStaThread(
                         () =>
                         {
-                            using (new MessageFilter(msTimeout: 100))
+                            using (new MessageFilter(retryDelayInMs: 100))
                             {
                                 // Five attempts. A COM failure waits one second before the next,
                                 // but an attempt that just does not find the tool process moves

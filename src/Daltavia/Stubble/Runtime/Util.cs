@@ -70,4 +70,11 @@ namespace Syvidor.Daltavia.Stubble.Runtime
 
         #endregion
     }
+
+    [System.Flags]
+    internal enum EXECUTION_STATE : uint
+    {
+        ES_DISPLAY_REQUIRED = 0x00000002,
+        ES_CONTINUOUS = 0x80000000
+    }
 }
