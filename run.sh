@@ -8,6 +8,7 @@ packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages:
 exe=src/bin/Debug/Stubble.exe
 
 build() {
+    gcc -shared -fPIC -O2 -Wall -o stubs/win32/libwin32.so stubs/win32/win32.c -lGL -lX11 -ldl
     dotnet build tests/Stubble.Tests/Stubble.Tests.csproj -nologo -v q
 }
 
@@ -16,7 +17,7 @@ case "${1:-}" in
         build
         xvfb-run -a -s "-screen 0 1920x1080x24" \
             mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-            tests/Stubble.Tests/bin/Debug/Stubble.Tests.dll
+            tests/Stubble.Tests/bin/Debug/Stubble.Tests.dll -noshadow
         ;;
     start)
         shift

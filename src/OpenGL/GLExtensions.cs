@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Syvidor.Daltavia.Stubble;
 
 namespace OpenGL
 {
@@ -51,6 +52,7 @@ namespace OpenGL
                     }
                 }
             }
+            GL.HookDebugOutput();
         }
     }
 }

@@ -610,6 +610,14 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
     [ComVisible(false)]
     public class Model
     {
+        /// <summary>
+        /// Named indices of the float parameters that setParam and setParamIfExists take.
+        /// </summary>
+        public static class Param
+        {
+            public const int enable_image_overlay = 10;
+        }
+
         public Mesh mesh;
         public Shader shader;
 
