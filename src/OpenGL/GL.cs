@@ -53,7 +53,6 @@ namespace OpenGL
         [DllImport(Lib, EntryPoint = "glDeleteTextures")] private static extern void glDeleteTextures(int n, uint[] textures);
         [DllImport(Lib, EntryPoint = "glTexParameteri")] public static extern void TexParameteri(TextureTarget target, TextureParameterName pname, int param);
         [DllImport(Lib, EntryPoint = "glTexImage2D")] public static extern void TexImage2D(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int border, PixelFormat format, PixelType type, IntPtr pixels);
-        [DllImport(Lib, EntryPoint = "glReadBuffer")] public static extern void ReadBuffer(ReadBufferMode mode);
         [DllImport(Lib, EntryPoint = "glReadPixels")] public static extern void ReadPixels(int x, int y, int width, int height, PixelFormat format, PixelType type, byte[] pixels);
         [DllImport(Lib, EntryPoint = "glDrawElements")] private static extern void glDrawElements(BeginMode mode, int count, DrawElementsType type, IntPtr indices);
 

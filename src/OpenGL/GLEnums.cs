@@ -62,12 +62,6 @@ namespace OpenGL
         Bgra = 0x80E1
     }
 
-    public enum ReadBufferMode
-    {
-        Front = 0x0404,
-        Back = 0x0405
-    }
-
     public enum PixelType
     {
         UnsignedByte = 0x1401,

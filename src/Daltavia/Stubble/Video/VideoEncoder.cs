@@ -88,15 +88,14 @@ namespace Syvidor.Daltavia.Stubble.Video
         }
 
         /// <summary>
-        /// Encodes the frame just shown (the window's front buffer) and the samples of SampleData.
+        /// Encodes the frame just shown, which the back buffer still holds after the swap, and the
+        /// samples of SampleData.
         /// </summary>
         public void WriteFrame()
         {
             if (_video == null)
                 return;
-            GL.ReadBuffer(ReadBufferMode.Front);
             GL.ReadPixels(0, 0, Settings.Width, Settings.Height, PixelFormat.Rgba, PixelType.UnsignedByte, _frame);
-            GL.ReadBuffer(ReadBufferMode.Back);
             _video.Write(_frame, 0, _frame.Length);
             _frames++;
 
