@@ -123,6 +123,8 @@ namespace OpenGL
         private delegate void DebugMessageInsertProc(DebugSource source, DebugType type, uint id, DebugSeverity severity, int length, string buf);
         private delegate bool SwapIntervalProc(int interval);
 
+        // Assigned by GLExtensionLoader through reflection.
+#pragma warning disable CS0649
         [GLExtension(Name = "glCreateShader")] private static CreateShaderProc glCreateShader;
         [GLExtension(Name = "glShaderSource")] private static ShaderSourceProc glShaderSource;
         [GLExtension(Name = "glCompileShader")] private static UIntProc glCompileShader;
@@ -171,6 +173,7 @@ namespace OpenGL
         [GLExtension(Name = "glDebugMessageCallback", IsOptional = true)] private static DebugMessageCallbackProc glDebugMessageCallback;
         [GLExtension(Name = "glDebugMessageInsert", IsOptional = true)] private static DebugMessageInsertProc glDebugMessageInsert;
         [GLExtension(Name = "wglSwapIntervalEXT", IsOptional = true)] private static SwapIntervalProc wglSwapIntervalEXT;
+#pragma warning restore CS0649
 
         /// <summary>
         /// Kept in a field so the collector leaves the callback alive while GL holds it.

@@ -148,11 +148,11 @@ namespace Stubble.Tests
         }
 
         /// <summary>
-        /// Halves may round either way in the blender.
+        /// Halves may round either way in the blender; encoded colours drift a little more.
         /// </summary>
-        internal static void AssertNear(byte[] expected, byte[] actual)
+        internal static void AssertNear(byte[] expected, byte[] actual, int tolerance = 1)
         {
-            Assert.True(expected.Zip(actual, (e, a) => Math.Abs(e - a) <= 1).All(near => near), $"expected {string.Join(",", expected)}, found {string.Join(",", actual)}");
+            Assert.True(expected.Zip(actual, (e, a) => Math.Abs(e - a) <= tolerance).All(near => near), $"expected {string.Join(",", expected)}, found {string.Join(",", actual)}");
         }
 
         [Fact]
