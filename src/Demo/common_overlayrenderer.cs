@@ -98,7 +98,7 @@ namespace Syvidor.Demo
                 quad.setParam(1, -1);
                 quad.setParam(2, inputs.Get<float>("alpha"));
 
-                quad.tex[0] = Jco.Resources.GetTexture(overlays[Math.Min(overlays.Length - 1, inputs.Get<int>("index"))]);
+                quad.tex[0] = Jco.Resources.GetTexture(overlays[System.Math.Min(overlays.Length - 1, inputs.Get<int>("index"))]);
                 quad.render();
             }
             // Unbind before blitting the finished frame into the session-owned output.

@@ -43,6 +43,29 @@ namespace Stubble.Tests
         }
 
         [Fact]
+        public void PlayerSessionKeepsReplacesAndDestroysItsObjects()
+        {
+            var session = new PlayerSession();
+            var destroyed = new System.Collections.Generic.List<string>();
+            string made = session.GetOrCreate("fbo", () => "first", s => false, destroyed.Add);
+            Assert.Equal("first", session.GetOrCreate("fbo", () => "second", s => false, destroyed.Add));
+            Assert.Empty(destroyed);
+
+            Assert.Equal("third", session.GetOrCreate("fbo", () => "third", s => s == "first", destroyed.Add));
+            Assert.Equal(new[] { "first" }, destroyed);
+
+            session.Set("fbo", "fourth");
+            Assert.Equal(new[] { "first", "third" }, destroyed);
+            Assert.Equal("fourth", session.GetOrCreate<string>("fbo", () => "unused"));
+
+            Assert.Equal(0, session.GetOrCreate<int>("fbo"));
+            Assert.True(session.Remove("fbo"));
+            Assert.False(session.Remove("fbo"));
+            Assert.False(session.ContainsKey("fbo"));
+            Assert.Equal("first", made);
+        }
+
+        [Fact]
         public void PinsWrapPlainValuesAndNameAMissingPin()
         {
             var pins = new Pins { { "index", 3 }, { "fbo", new Pin<string>(null) } };

@@ -793,39 +793,39 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
         /// <summary>
         /// The IfExists variants ignore out-of-range indices, while these throw.
         /// </summary>
-        public void setMatrix(int idx, mat4 m)
+        public void setMatrix(uint idx, mat4 m)
         {
             if (idx<0 || idx>=this.mat.Length)
                 throw new InvalidOperationException("trying to set matrix "+idx+" ("+this.mat.Length+" defined)");
             this.mat[idx] = m;
         }
-        public void setMatrixIfExists(int idx, mat4 m)
+        public void setMatrixIfExists(uint idx, mat4 m)
         {
             if (idx<0 || idx>=this.mat.Length)
                 return;
             this.mat[idx] = m;
         }
 
-        public void setParam(int idx, float v)
+        public void setParam(uint idx, float v)
         {
             if (idx<0 || idx>=this.p.Length)
                 throw new InvalidOperationException("trying to set parameter "+idx+" ("+this.p.Length+" defined)");
             this.p[idx] = v;
         }
-        public void setParamIfExists(int idx, float v)
+        public void setParamIfExists(uint idx, float v)
         {
             if (idx<0 || idx>=this.p.Length)
                 return;
             this.p[idx] = v;
         }
 
-        public void setTexture(int idx, Texture v)
+        public void setTexture(uint idx, Texture v)
         {
             if (idx<0 || idx>=this.tex.Length)
                 throw new InvalidOperationException("trying to set texture "+idx+" ("+this.tex.Length+" defined)");
             this.tex[idx] = v;
         }
-        public void setTextureIfExists(int idx, Texture v)
+        public void setTextureIfExists(uint idx, Texture v)
         {
             if (idx<0 || idx>=this.tex.Length)
                 return;
