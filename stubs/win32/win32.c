@@ -33,6 +33,18 @@
 typedef int BOOL;
 typedef uint32_t DWORD;
 
+/* The contexts made here and not yet deleted; deleting another handle fails as on Windows. */
+#define MAX_CONTEXTS 64
+static GLXContext contexts[MAX_CONTEXTS];
+
+static GLXContext *find_context(GLXContext context)
+{
+    for (int i = 0; i < MAX_CONTEXTS; i++)
+        if (contexts[i] == context)
+            return &contexts[i];
+    return NULL;
+}
+
 static Display *display(void)
 {
     static Display *dpy;
@@ -73,8 +85,11 @@ void *wglCreateContext(void *hdc)
     XVisualInfo *visual = XGetVisualInfo(dpy, VisualIDMask, &pattern, &count);
     if (!visual)
         return NULL;
-    GLXContext context = glXCreateContext(dpy, visual, NULL, True);
+    GLXContext *slot = find_context(NULL);
+    GLXContext context = slot ? glXCreateContext(dpy, visual, NULL, True) : NULL;
     XFree(visual);
+    if (context)
+        *slot = context;
     return context;
 }
 
@@ -87,8 +102,10 @@ BOOL wglMakeCurrent(void *hdc, void *hglrc)
 
 BOOL wglDeleteContext(void *hglrc)
 {
-    if (!hglrc)
+    GLXContext *slot = hglrc ? find_context(hglrc) : NULL;
+    if (!slot)
         return 0;
+    *slot = NULL;
     if (glXGetCurrentContext() == hglrc)
         glXMakeCurrent(display(), None, NULL);
     glXDestroyContext(display(), (GLXContext)hglrc);

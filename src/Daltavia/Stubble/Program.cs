@@ -170,7 +170,7 @@ namespace Syvidor.Daltavia.Stubble
 		{
 			Debug("Disposing demo...");
 			GC.Collect();
-			GC.WaitForFullGCComplete();
+			GC.WaitForPendingFinalizers();
 			_archive?.Dispose();
 			_archive = null;
 			(_log as IDisposable)?.Dispose();
@@ -458,7 +458,7 @@ namespace Syvidor.Daltavia.Stubble
 				if (renderPhase == renderPhaseFunctions.First())
 				{
 					shouldContinue = true;
-					Player.PlatformUserData.time_s = 0;
+					Player.PlatformUserData.set_time_s(0);
 					if (!_arguments.RenderToVideo)
 					{
 						Player.IsPaused = false;

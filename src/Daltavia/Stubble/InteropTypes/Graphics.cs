@@ -243,6 +243,8 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 			// first name with no location, so with iChannel0 and iChannel2 only iChannel0 is
 			// found. A sampler the compiler drops as unused also ends the scan.
 			ret.texUniIdx = new List<int>();
+			// Uniform1i below sets the sampler units of the program in use.
+			ret.bind();
 			int i = 0;
 			for (; ; )
 			{

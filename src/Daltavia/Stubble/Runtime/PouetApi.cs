@@ -20,7 +20,10 @@ namespace Syvidor.Daltavia.Stubble.Runtime
 
         public const int SpacePigsId = 4620;
         public const int SyvidorId = 1589;
-        private const string PouetApiV1 = "http://api.pouet.net/v1";
+        /// <summary>
+        /// The appSetting PouetApi of the config, or else the real service.
+        /// </summary>
+        private static readonly string PouetApiV1 = System.Configuration.ConfigurationManager.AppSettings["PouetApi"] ?? "http://api.pouet.net/v1";
         private const double DefaultTimeoutInSeconds = 5;
 
         #endregion
