@@ -306,6 +306,7 @@ namespace Syvidor.Daltavia.Stubble
 						deleteArchiveAfterExtraction = true;
 					}
 				}
+				EnsureThatArchivePathIsSet();
 				string dumpPath = Path.Combine(Path.GetDirectoryName(_archivePath), "demo");
 				Directory.CreateDirectory(dumpPath);
 				ZipFile.ExtractToDirectory(_archivePath, dumpPath);

@@ -109,7 +109,7 @@ namespace Syvidor.Daltavia.Stubble.Runtime
             var stream = new MemoryStream();
             // leaveOpen keeps the MemoryStream open after the writer is disposed, and Position 0
             // lets the reader start at the first byte. The caller owns the returned stream.
-            using (StreamWriter writer = new StreamWriter(stream, Encoding.Default, 512, true))
+            using (StreamWriter writer = new StreamWriter(stream, new UTF8Encoding(false), 512, true))
             {
                 writer.Write(json);
                 writer.Flush();

@@ -1,0 +1,152 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Syvidor.Daltavia.Stubble;
+using Syvidor.Daltavia.Stubble.Runtime;
+using Xunit;
+
+namespace Stubble.Tests
+{
+    /// <summary>
+    /// The start as its user runs it: Stubble.exe as a process, and Program's own Demo in-process
+    /// for the launcher.
+    /// </summary>
+    public class StartTests
+    {
+        private static readonly string Exe = Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "Stubble.exe");
+
+        /// <summary>
+        /// Counts frames, keeps the first and last time, and writes them when shutdown runs.
+        /// </summary>
+        internal const string CountingDemo =
+            "frames = 0 times = {}\n" +
+            "stubble = { load_resource_and_render_loader = function() return false end }\n" +
+            "function run_frame() frames = frames + 1 times[#times + 1] = platform:get_time_s() return frames < 20 end\n" +
+            "function shutdown() local f = io.open('seen.txt', 'w') f:write(frames, ' ', times[1], ' ', times[#times], ' ', platform.render_resolution.x, ' ', (helper or {}).name or '-') f:close() end\n";
+
+        internal static string Folder(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "stubble-tests", name);
+            if (Directory.Exists(dir))
+                Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// Runs the player; with a terminal through script(1), which is how a console user runs it.
+        /// </summary>
+        internal static (int code, string output) Player(string workingDirectory, bool terminal, params string[] args) => Player(Exe, workingDirectory, terminal, args);
+
+        internal static (int code, string output) Player(string exe, string workingDirectory, bool terminal, params string[] args)
+        {
+            string arguments = string.Join(" ", args.Select(a => "'" + a + "'"));
+            var info = terminal
+                ? new ProcessStartInfo("script", $"-qec \"mono '{exe}' {arguments}\" /dev/null")
+                : new ProcessStartInfo("mono", $"\"{exe}\" {arguments}".Replace("'", "\""));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.WorkingDirectory = workingDirectory;
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000));
+                return (process.ExitCode, output);
+            }
+        }
+
+        /// <summary>
+        /// Presses Return in the window with that exact title once it shows, as the user would.
+        /// </summary>
+        internal static Task Confirm(string title) => Task.Run(() =>
+        {
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --name \"^{title}$\" windowfocus --sync key Return") { UseShellExecute = false }))
+                xdotool.WaitForExit(60000);
+        });
+
+        [Fact]
+        public void HelpPrintsUsageAndBadArgumentsFail()
+        {
+            string dir = Folder("arguments");
+            var help = Player(dir, true, "-h");
+            Assert.Equal(1, help.code);
+            Assert.Contains("Usage: Stubble.exe [options] [input file]", help.output);
+
+            var dim = Player(dir, true, "-dim", "100", "x", "demo.dat");
+            Assert.Equal(1, dim.code);
+            Assert.Contains("Invalid arguments given for -dim", dim.output);
+
+            var unknown = Player(dir, true, "-fast", "demo.dat");
+            Assert.Equal(1, unknown.code);
+            Assert.Contains("Unexpected argument '-fast'.", unknown.output);
+        }
+
+        [Fact]
+        public void ScriptDemoPlaysItsFramesAndShutsDown()
+        {
+            string dir = Folder("script-demo");
+            File.WriteAllText(Path.Combine(dir, "stubble_dump.lua"), CountingDemo);
+            var run = Player(Path.GetTempPath(), false, "-s", "-w", "-dim", "320", "180", "-dbg", Path.Combine(dir, "stubble_dump.lua"));
+            Assert.Equal(0, run.code);
+            var seen = File.ReadAllText(Path.Combine(dir, "seen.txt")).Split(' ');
+            Assert.Equal("20", seen[0]);
+            Assert.True(double.Parse(seen[2]) > double.Parse(seen[1]));
+            Assert.Equal("320", seen[3]);
+            Assert.Contains("Launching demo!", File.ReadAllText(Path.Combine(Path.GetTempPath(), "demo.log")));
+        }
+
+        [Fact]
+        public async Task ArchiveBesideThePlayerPlaysWithRequireAndDumps()
+        {
+            string player = Folder("player-copy");
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Exe)).Where(f => !Path.GetFileName(f).StartsWith("Stubble.Tests")))
+                File.Copy(file, Path.Combine(player, Path.GetFileName(file)));
+            string archive = Path.Combine(player, "demo.dat");
+            using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
+            {
+                Write(zip, "stubble_dump.lua", "helper = require('helper')\n" + CountingDemo);
+                Write(zip, "Helper.lua", "return { name = 'zipped' }");
+            }
+            string work = Folder("archive-work");
+            string copy = Path.Combine(player, "Stubble.exe");
+            var run = Player(copy, work, false, "-s", "-w", "-dim", "320", "180");
+            Assert.Equal(0, run.code);
+            Assert.EndsWith(" zipped", File.ReadAllText(Path.Combine(work, "seen.txt")));
+
+            var confirmed = Confirm("Stubble");
+            var dump = Player(copy, work, false, "-dump");
+            await confirmed;
+            Assert.Equal(1, dump.code);
+            Assert.Equal("return { name = 'zipped' }", File.ReadAllText(Path.Combine(player, "demo", "Helper.lua")));
+        }
+
+        private static void Write(ZipArchive zip, string name, string text)
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                writer.Write(text);
+        }
+
+        [Fact]
+        public async Task VideoExportWritesEveryFrameBesideTheInput()
+        {
+            string dir = Folder("video-demo");
+            File.WriteAllText(Path.Combine(dir, "stubble_dump.lua"), CountingDemo.Replace("load_resource_and_render_loader = function() return false end",
+                $"load_resource_and_render_loader = function() platform:load_audio_stream({{ [[{AudioTests.Wave("video.wav", 2)}]] }}) return false end"));
+            var confirmed = Confirm("Video export");
+            var run = Player(dir, false, "-s", "-w", "-dim", "320", "180", "-video", Path.Combine(dir, "stubble_dump.lua"));
+            await confirmed;
+            Assert.Equal(0, run.code);
+            string probe = VideoTests.Probe(Path.Combine(dir, "Stubble.mp4"));
+            // The loading frame and the twenty frames of run_frame, at the dialog's 60 fps.
+            Assert.Contains("codec_name=h264|width=320|height=180|r_frame_rate=60/1", probe);
+            Assert.Contains("nb_read_frames=21", probe);
+            Assert.Contains("codec_name=aac", probe);
+        }
+    }
+}
