@@ -207,9 +207,13 @@ namespace Stubble.Tests
         {
             int lit = PlayerWindow.Run(() =>
             {
-                PlayerWindow.Player.StartRendering(PlayerWindow.Width, PlayerWindow.Height);
-                StubbleImGui.Text("drawn by ImGui");
-                PlayerWindow.Player.EndRendering();
+                // A window that appears is laid out in its first frame and drawn from the next.
+                for (int shown = 0; shown < 2; shown++)
+                {
+                    PlayerWindow.Player.StartRendering(PlayerWindow.Width, PlayerWindow.Height);
+                    StubbleImGui.Text("drawn by ImGui");
+                    PlayerWindow.Player.EndRendering();
+                }
                 var frame = new byte[PlayerWindow.Width * PlayerWindow.Height * 4];
                 GL.ReadPixels(0, 0, PlayerWindow.Width, PlayerWindow.Height, OpenGL.PixelFormat.Rgba, PixelType.UnsignedByte, frame);
                 return Enumerable.Range(0, frame.Length / 4).Count(i => frame[i * 4] > 200 && frame[i * 4 + 1] > 200);

@@ -55,9 +55,11 @@ namespace Stubble.Tests
             info.WorkingDirectory = workingDirectory;
             using (var process = Process.Start(info))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000));
-                return (process.ExitCode, output);
+                var output = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(120000))
+                    process.Kill();
+                Assert.True(process.HasExited && output.Wait(1000), "The player did not end.");
+                return (process.ExitCode, output.Result);
             }
         }
 
@@ -66,7 +68,7 @@ namespace Stubble.Tests
         /// </summary>
         internal static Task Confirm(string title) => Task.Run(() =>
         {
-            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --name \"^{title}$\" windowfocus --sync key Return") { UseShellExecute = false }))
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync key Return") { UseShellExecute = false }))
                 xdotool.WaitForExit(60000);
         });
 

@@ -224,7 +224,7 @@ namespace Syvidor.Daltavia.Stubble
 			// name is relative, so the file is written there.
 			if (_arguments.RenderToVideo)
 			{
-				Environment.CurrentDirectory = Path.GetDirectoryName(path);
+				Environment.CurrentDirectory = Path.GetDirectoryName(Path.GetFullPath(path));
 			}
 
 			return true;
@@ -285,7 +285,7 @@ namespace Syvidor.Daltavia.Stubble
 
 		private void PrepareLoadingFromFilesystem()
 		{
-			Directory.SetCurrentDirectory(Path.GetDirectoryName(_scriptPath));
+			Directory.SetCurrentDirectory(Path.GetDirectoryName(Path.GetFullPath(_scriptPath)));
 		}
 
 		/// <summary>
