@@ -101,6 +101,12 @@ namespace Stubble.Tests
             Assert.True(double.Parse(seen[2]) > double.Parse(seen[1]));
             Assert.Equal("320", seen[3]);
             Assert.Contains("Launching demo!", File.ReadAllText(Path.Combine(Path.GetTempPath(), "demo.log")));
+
+            // The same demo through the Veldrid renderer that launcher.txt names.
+            File.Delete(Path.Combine(dir, "seen.txt"));
+            File.WriteAllText(Path.Combine(dir, "launcher.txt"), "Renderer=Veldrid_GL\n");
+            Assert.Equal(0, Player(dir, false, "-s", "-w", "-dim", "320", "180", Path.Combine(dir, "stubble_dump.lua")).code);
+            Assert.StartsWith("20 ", File.ReadAllText(Path.Combine(dir, "seen.txt")));
         }
 
         [Fact]
