@@ -204,7 +204,7 @@ namespace Syvidor.Demo
                 return;
             }
 
-            double diff = Math.Abs(platform.ElapsedSeconds - lastTime);
+            double diff = System.Math.Abs(platform.ElapsedSeconds - lastTime);
             lastTime = platform.ElapsedSeconds;
 
             // Out-of-range numbers are pinned, so bordcam 7 selects cam3 and -1 selects cam0.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Syvidor.Daltavia.Stubble;
-using Syvidor.Daltavia.Stubble.Graphics;
 using Syvidor.Daltavia.Stubble.InteropTypes;
 using Syvidor.Daltavia.Stubble.Runtime;
 

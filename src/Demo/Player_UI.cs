@@ -196,7 +196,7 @@ namespace Syvidor.Demo
             {
                 bool open = true;
                 // Opacity based on how close the controls are to being hidden
-                float opacity = Math.Min(0.3f, (float)(_uiHideTime - Elapsed) / 2f);
+                float opacity = System.Math.Min(0.3f, (float)(_uiHideTime - Elapsed) / 2f);
                 // Example: with 5 s left the alpha is min(0.3, 2.5) = 0.3; with 0.4 s left it is
                 // 0.2. The fade only covers the last 0.6 s.
                 ImGui.SetNextWindowBgAlpha(opacity);
@@ -319,8 +319,8 @@ namespace Syvidor.Demo
             float sliderWidth = ImGui.CalcItemWidth() - 2 * sliderHalfGrabWidth; // Slider 'width' of grab travel.
             float mousePosFromSliderStart = ImGui.IO.MousePos.x - (sliderTopLeft.x + sliderHalfGrabWidth);
             // Clamped because the mouse can be over the half-grab at either end.
-            float sliderProgressAtMousePos = Math.Max(0, Math.Min(1, mousePosFromSliderStart / sliderWidth));
-            var timeAtMousePos = ToUiText(Math.Round(DemoLength * sliderProgressAtMousePos));
+            float sliderProgressAtMousePos = System.Math.Max(0, System.Math.Min(1, mousePosFromSliderStart / sliderWidth));
+            var timeAtMousePos = ToUiText(System.Math.Round(DemoLength * sliderProgressAtMousePos));
 
             ImGui.BeginTooltip();
             ImGui.SetTooltip(timeAtMousePos);
@@ -336,7 +336,7 @@ namespace Syvidor.Demo
                 string text = entry.Text;
                 var linebreaks = text.Count(c => c == '\n');
                 // Weird arbitrary numbers. Heavily dependent on used font and font size!
-                int heightScaled = (int)Math.Round((1 + linebreaks) * _subtitleFontHeight * 1.316f);
+                int heightScaled = (int)System.Math.Round((1 + linebreaks) * _subtitleFontHeight * 1.316f);
 
                 int playerWindowHeight = renderPlayerUi ? UiHeight : 0;
                 var subsPos = new ImVec2(Padding, fullscreenSize.y - Padding - playerWindowHeight - heightScaled);
@@ -445,14 +445,14 @@ namespace Syvidor.Demo
             {
                 // Tempo is an offset from normal speed, kept in -90..+400 in steps of 10. The info
                 // text shows 100 + tempo, so -20 reads "Tempo: 80%".
-                Player.AudioManager.Tempo = Math.Max(-90, tempo - 10);
+                Player.AudioManager.Tempo = System.Math.Max(-90, tempo - 10);
                 somethingChanged = true;
             }
 
             ImGui.SameLine(0f);
             if (ImGui.Button(ArrowRight, new ImVec2(25, 25)))
             {
-                Player.AudioManager.Tempo = Math.Min(400, tempo + 10);
+                Player.AudioManager.Tempo = System.Math.Min(400, tempo + 10);
                 somethingChanged = true;
             }
 
@@ -460,7 +460,7 @@ namespace Syvidor.Demo
             if (ImGui.Button(ArrowBottom, new ImVec2(25, 25)))
             {
                 // Pitch is in semitones, kept in -24..+24 in steps of 1.
-                float pitch = Math.Max(-24, Player.AudioManager.Pitch - 1);
+                float pitch = System.Math.Max(-24, Player.AudioManager.Pitch - 1);
                 Player.AudioManager.Pitch = pitch;
                 SetPitchInfoText(pitch);
             }
@@ -468,7 +468,7 @@ namespace Syvidor.Demo
             ImGui.SameLine(0f);
             if (ImGui.Button(ArrowTop, new ImVec2(25, 25)))
             {
-                float pitch = Math.Min(24, Player.AudioManager.Pitch + 1);
+                float pitch = System.Math.Min(24, Player.AudioManager.Pitch + 1);
                 Player.AudioManager.Pitch = pitch;
                 SetPitchInfoText(pitch);
             }
@@ -480,7 +480,7 @@ namespace Syvidor.Demo
 
                 // Example: tempo -40 gives a sequence of 72 and a seek window of about 19.1. Tempo
                 // 0 or above always gives a sequence of 82, while +90 gives a seek window of 48.
-                Player.AudioManager.TempoSequence = Math.Min(82, 82 + Player.AudioManager.Tempo / 4);
+                Player.AudioManager.TempoSequence = System.Math.Min(82, 82 + Player.AudioManager.Tempo / 4);
                 Player.AudioManager.TempoSeekWindow = 28 + Player.AudioManager.Tempo / 4.5f;
             }
         }
@@ -582,7 +582,7 @@ namespace Syvidor.Demo
             string fontPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "segoeui.ttf");
             var fonts = ImGui.IO.Fonts;
             // Scaled from 38 px at 720 lines. Example: a render height of 1080 gives 57.
-            _subtitleFontHeight = (float)Math.Round(38f * Player.RenderHeight / 720f);
+            _subtitleFontHeight = (float)System.Math.Round(38f * Player.RenderHeight / 720f);
             return fonts.AddFontFromFileTTF(fontPath, _subtitleFontHeight, null, fonts.GlyphRangesDefault);
         }
 
@@ -599,7 +599,7 @@ namespace Syvidor.Demo
             if (selSubs != null)
             {
                 // A name that is not found gives -1, which is clamped to index 0.
-                _subIdx = Math.Max(0, Array.IndexOf(SubtitleNames, selSubs));
+                _subIdx = System.Math.Max(0, Array.IndexOf(SubtitleNames, selSubs));
                 if (_subIdx >= 0)
                     _currentSubs = allSubs[_subIdx];
             }

@@ -6,7 +6,6 @@ using Syvidor.Daltavia.Stubble.InteropTypes;
 using Syvidor.Daltavia.Stubble.Runtime;
 using vec2 = Syvidor.Daltavia.Stubble.InteropTypes.vec2;
 using vec3 = Syvidor.Daltavia.Stubble.InteropTypes.vec3;
-using Syvidor.Daltavia.Stubble.Mixed;
 
 namespace Syvidor.Demo
 {
@@ -1250,7 +1249,7 @@ namespace Syvidor.Demo
             // This is the step passed to root.Update. lastTime starts at 0, so the first frame's
             // step is the whole of platform.ElapsedSeconds. Math.Abs keeps the step positive if
             // the clock value ever goes backwards.
-            var gdt = Math.Abs(platform.ElapsedSeconds - lastTime);
+            var gdt = System.Math.Abs(platform.ElapsedSeconds - lastTime);
             lastTime = platform.ElapsedSeconds;
 
             #region use_camera_file

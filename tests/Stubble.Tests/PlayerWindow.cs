@@ -58,11 +58,11 @@ namespace Stubble.Tests
         /// <summary>
         /// A fresh script state with the player's types registered, as a new demo gets.
         /// </summary>
-        public static ScriptManager NewScripts()
+        public static ScriptManager NewScripts(SubtitleChoices subtitles = null)
         {
             var log = new GenericLog(Add, Add, Add);
             Scripts = new ScriptManager(log);
-            Player.Initialize(Scripts, log, Input, Player.Renderer);
+            Player.Initialize(Scripts, log, Input, Player.Renderer, null, null, subtitles);
             return Scripts;
         }
 

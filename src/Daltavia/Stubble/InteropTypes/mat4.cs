@@ -70,7 +70,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 		/// Projection of the given vertical field of view in degrees onto GL's clip space, looking
 		/// down -z.
 		/// </summary>
-		public static mat4 perspective(float fovy, float aspect, float near, float far)
+		public static mat4 perspective(double fovy, double aspect, double near, double far)
 		{
 			double f = 1.0 / System.Math.Tan(fovy * System.Math.PI / 360.0);
 			return load(f / aspect, 0, 0, 0,
