@@ -94,6 +94,7 @@ namespace Stubble.Tests
                 var renderer = new StubbleRenderer(Input, new GenericLog(Add, Add, Add), null);
                 Player.Renderer = renderer;
                 NewScripts();
+                Player.RenderScale = new SizeF(1, 1);
                 Player.InitializeRendering(Width, Height);
                 ready.Set();
                 while (true)
