@@ -34,7 +34,7 @@ namespace Stubble.Tests
             public void Execute(double time) => outputs.Set("count", outputs.Get<int>("count") + inputs.Get<int>("step"));
         }
 
-        [Fact]
+        [WindowFact]
         public void ScriptManagerEvaluatesRunsCallsAndSwitchesTheExecutionScope()
         {
             string file = GraphicsTests.TempFile("tool.lua", "function twice(x) return 2 * x end\nreturn 'loaded'");
@@ -57,7 +57,7 @@ namespace Stubble.Tests
             Assert.Equal(new object[] { "loaded", 42.0, 10.0, 7.0, 1.0, 3.0, 2.0 }, results);
         }
 
-        [Fact]
+        [WindowFact]
         public void InstanceManagerCreatesNodesThroughTheRetrieverAndRenewsThemKeepingInputs()
         {
             var retriever = new Retriever();

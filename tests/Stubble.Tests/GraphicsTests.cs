@@ -22,7 +22,7 @@ namespace Stubble.Tests
             return path;
         }
 
-        [Fact]
+        [WindowFact]
         public void RendererStartsAFrameThatClearsTheWindow()
         {
             var pixels = PlayerWindow.Run(() =>
@@ -40,7 +40,7 @@ namespace Stubble.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 255 }, pixels[1]);
         }
 
-        [Fact]
+        [WindowFact]
         public void ShaderCompileErrorsCarryTheLogAndGoodShadersFindTheirInputs()
         {
             var error = Assert.Throws<AggregateException>(() => PlayerWindow.Run(() => Shader.make(PassVertex, "void main(){ gl_FragColor = nope; }")));
@@ -60,7 +60,7 @@ namespace Stubble.Tests
             PlayerWindow.Run(shader.discard);
         }
 
-        [Fact]
+        [WindowFact]
         public void PngTextureKeepsItsSizeAndColours()
         {
             string path = TempFile("colours.png");
@@ -109,7 +109,7 @@ namespace Stubble.Tests
             "vn0 0 0 1\nvn1 0 0 1\n" +
             "f 1/1/1 2/2/1 3/3/1 4/4/1\n";
 
-        [Fact]
+        [WindowFact]
         public void ObjMeshDrawsTheChosenKeyWithEachBlendMode()
         {
             string path = TempFile("twokeys.obj", TwoKeyObj);
@@ -155,7 +155,7 @@ namespace Stubble.Tests
             Assert.True(expected.Zip(actual, (e, a) => Math.Abs(e - a) <= tolerance).All(near => near), $"expected {string.Join(",", expected)}, found {string.Join(",", actual)}");
         }
 
-        [Fact]
+        [WindowFact]
         public void MultisampleFramebufferResolvesIntoAFramebuffer()
         {
             var pixel = PlayerWindow.Run(() =>
@@ -202,7 +202,7 @@ namespace Stubble.Tests
             Assert.Equal(1.5 - turned, halfway.z, 3);
         }
 
-        [Fact]
+        [WindowFact]
         public void ImGuiDrawsItsWindowIntoTheFrame()
         {
             int lit = PlayerWindow.Run(() =>

@@ -32,7 +32,7 @@ namespace Stubble.Tests
 
         private static string[] Seen(string dir) => File.ReadAllText(Path.Combine(dir, "seen.txt")).Split(' ');
 
-        [Fact]
+        [WindowFact]
         public void LauncherTxtWinsOverIniSkipsTheLauncherAndPicksTheDefaultStream()
         {
             string dir = DemoWithStreams("launcher-defaults");
@@ -43,7 +43,7 @@ namespace Stubble.Tests
             Assert.Equal("2", Seen(dir)[4]);
         }
 
-        [Fact]
+        [WindowFact]
         public async Task LaunchRestoresTheSavedChoiceAndSavesItAgainWhileCancelEndsWithZero()
         {
             string dir = DemoWithStreams("launcher-registry");

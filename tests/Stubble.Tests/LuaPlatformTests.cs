@@ -57,7 +57,7 @@ namespace Stubble.Tests
             return path;
         }
 
-        [Fact]
+        [WindowFact]
         public void ScriptsSetTimeBeatAndTempoAndPauseHoldsTime()
         {
             var results = PlayerWindow.Run(() =>
@@ -81,7 +81,7 @@ namespace Stubble.Tests
             Assert.Equal(results[3], results[4], 6);
         }
 
-        [Fact]
+        [WindowFact]
         public void AudioStreamIsPickedByIndexAndDrivesTheClockAndTheLength()
         {
             string shortWave = AudioTests.Wave("short.wav", 0.5), longWave = AudioTests.Wave("long.wav", 2);
@@ -119,7 +119,7 @@ namespace Stubble.Tests
             Assert.Equal(10.0, results[4]);
         }
 
-        [Fact]
+        [WindowFact]
         public void InputSeesTheKeysAndTheMouseSentToTheWindow()
         {
             var results = PlayerWindow.Run(() =>
@@ -143,7 +143,7 @@ namespace Stubble.Tests
         internal static void Raise(Control control, string method, EventArgs args) =>
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args });
 
-        [Fact]
+        [WindowFact]
         public void GlStringsNameTheRendererAndStatisticsCountObjects()
         {
             var text = PlayerWindow.Run(() => Load("").RunCode("return platform.gl_strings .. platform.gl_stats").String);
@@ -152,7 +152,7 @@ namespace Stubble.Tests
             Assert.Matches(@"Buffers: \d+", text);
         }
 
-        [Fact]
+        [WindowFact]
         public void ResourcesBindFindAndUnloadByName()
         {
             string dir = Path.GetDirectoryName(GraphicsTests.TempFile("quad.obj", QuadObj));
@@ -178,7 +178,7 @@ namespace Stubble.Tests
             Assert.Equal(new object[] { null, null, null }, found.Skip(4));
         }
 
-        [Fact]
+        [WindowFact]
         public void CSharpNodeFromLuaDrawsIntoTheFramebufferItIsGiven()
         {
             string dir = Path.GetDirectoryName(GraphicsTests.TempFile("quad.obj", QuadObj));
@@ -216,7 +216,7 @@ namespace Stubble.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static WeakReference MakeAndDrop() => new WeakReference(Shader.make(GraphicsTests.PassVertex, "void main(){ gl_FragColor = vec4(1.0); }"));
 
-        [Fact]
+        [WindowFact]
         public void CollectedShaderIsDiscardedThroughThePreFrameQueue()
         {
             var queue = new ConcurrentQueue<Action>();

@@ -14,6 +14,19 @@ using Xunit;
 namespace Stubble.Tests
 {
     /// <summary>
+    /// A test that opens the player's window, which needs the native cimgui that ImGui.NET ships
+    /// for linux-x64 only; elsewhere it is skipped with that reason.
+    /// </summary>
+    public sealed class WindowFactAttribute : FactAttribute
+    {
+        public WindowFactAttribute()
+        {
+            if (System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture != System.Runtime.InteropServices.Architecture.X64)
+                Skip = "ImGui.NET ships its native cimgui for linux-x64 only.";
+        }
+    }
+
+    /// <summary>
     /// One window under Xvfb with the player joined to it as Program joins it (ScriptManager,
     /// FormsInputSource, StubbleRenderer, DemoPlayer), all on one thread that owns the GL context.
     /// Tests hand their GL work to Run.

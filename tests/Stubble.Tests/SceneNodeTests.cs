@@ -77,7 +77,7 @@ namespace Stubble.Tests
             });
         }
 
-        [Fact]
+        [WindowFact]
         public void TowerRendersEveryCameraAndTheKaiserScreens()
         {
             var seen = RunNode("Tower", "node:set_input('cam', 3) node:set_input('arms', 1)",
@@ -85,7 +85,7 @@ namespace Stubble.Tests
             Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
         }
 
-        [Fact]
+        [WindowFact]
         public void BordcomputerSwitchesCamerasAndPanels()
         {
             var seen = RunNode("Bordcomputer", "node:set_input('bordcam', 1) node:set_input('bordval', 1)",
@@ -93,28 +93,28 @@ namespace Stubble.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 255 }, seen[1]);
         }
 
-        [Fact]
+        [WindowFact]
         public void Jingle1MorphsTheTurntable()
         {
             var seen = RunNode("Jingle1_bentturntable", "node:set_input('morphtarget', 1) node:set_input('morphblend', 0.5)", "node:set_input('camidx', 1)");
             Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
         }
 
-        [Fact]
+        [WindowFact]
         public void Jingle2SlidesItsRows()
         {
             var seen = RunNode("Jingle2_rastercompany", "node:set_input('rowidx', 1)", "node:set_input('rowidx', 2)");
             Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
         }
 
-        [Fact]
+        [WindowFact]
         public void Jingle3LandscapeAndItsSmallTestRenderWithShadows()
         {
             Assert.Equal(new byte[] { 255, 255, 255, 255 }, RunNode("Jingle3_landscape_export", "")[0]);
             Assert.Equal(new byte[] { 255, 255, 255, 255 }, RunNode("Jingle3_landscape_export_smalltest", "", "")[1]);
         }
 
-        [Fact]
+        [WindowFact]
         public void AirplaneFliesEjectsTeethAndRunsItsParticles()
         {
             var seen = RunNode("Airplane",
@@ -125,7 +125,7 @@ namespace Stubble.Tests
             Assert.Equal(new byte[] { 200, 222, 255, 255 }, seen[2]);
         }
 
-        [Fact]
+        [WindowFact]
         public void OutdoorPlaysEverySwitchWithFlamesAndFallingEarboys()
         {
             var seen = RunNode("Outdoor",
@@ -136,7 +136,7 @@ namespace Stubble.Tests
             GraphicsTests.AssertNear(new byte[] { 82, 153, 179, 255 }, seen[3]);
         }
 
-        [Fact]
+        [WindowFact]
         public void SecurityScansTheQueueIntoTheMonitor()
         {
             var seen = RunNode("Security",

@@ -112,7 +112,7 @@ namespace Stubble.Tests
             Assert.Empty(emitter.children);
         }
 
-        [Fact]
+        [WindowFact]
         public void PlayerUiShowsItsBarAndTheSubtitleAtTheDemoTime()
         {
             string dir = StartTests.Folder("player-ui");

@@ -89,7 +89,7 @@ namespace Stubble.Tests
             Assert.Contains("Unexpected argument '-fast'.", unknown.output);
         }
 
-        [Fact]
+        [WindowFact]
         public void ScriptDemoPlaysItsFramesAndShutsDown()
         {
             string dir = Folder("script-demo");
@@ -109,7 +109,7 @@ namespace Stubble.Tests
             Assert.StartsWith("20 ", File.ReadAllText(Path.Combine(dir, "seen.txt")));
         }
 
-        [Fact]
+        [WindowFact]
         public async Task ArchiveBesideThePlayerPlaysWithRequireAndDumps()
         {
             string player = Folder("player-copy");
@@ -140,7 +140,7 @@ namespace Stubble.Tests
                 writer.Write(text);
         }
 
-        [Fact]
+        [WindowFact]
         public async Task VideoExportWritesEveryFrameBesideTheInput()
         {
             string dir = Folder("video-demo");

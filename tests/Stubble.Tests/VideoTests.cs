@@ -30,7 +30,7 @@ namespace Stubble.Tests
         /// </summary>
         internal static byte[] FirstFrame(string path) => Run("ffmpeg", $"-v error -i \"{path}\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -");
 
-        [Fact]
+        [WindowFact]
         public void EncoderWritesEveryFrameWithTheAudioIntoAnH264Mp4()
         {
             string output = GraphicsTests.TempFile("encoded.mp4");
