@@ -81,9 +81,11 @@ namespace Stubble.Tests
             try
             {
                 audio.LoadStream(Wave("two.wav", 2));
+                var clock = Stopwatch.StartNew();
                 audio.Play();
                 Thread.Sleep(300);
-                Assert.InRange(audio.StreamPositionInSeconds, 0.25, 0.5);
+                double position = audio.StreamPositionInSeconds;
+                Assert.InRange(position, clock.Elapsed.TotalSeconds - 0.05, clock.Elapsed.TotalSeconds + 0.01);
                 Assert.True(audio.IsPlaying);
 
                 audio.Pause();
@@ -95,9 +97,12 @@ namespace Stubble.Tests
                 Assert.Equal(1.5, audio.StreamPositionInSeconds, 3);
                 audio.PlaybackTempoInPercent = 50;
                 Assert.Equal(50, audio.PlaybackTempoInPercent, 1);
+                clock.Restart();
                 audio.Play();
                 Thread.Sleep(400);
-                Assert.InRange(audio.StreamPositionInSeconds, 1.65, 1.8);
+                position = audio.StreamPositionInSeconds;
+                double halfRate = 1.5 + clock.Elapsed.TotalSeconds / 2;
+                Assert.InRange(position, halfRate - 0.05, halfRate + 0.01);
 
                 Thread.Sleep(800);
                 Assert.True(audio.TryGetPositionInSeconds(out _));
