@@ -81,8 +81,7 @@ namespace OpenGL
     public enum WrapMode
     {
         Repeat = 0x2901,
-        Clamp = 0x812F,
-        MirroredRepeat = 0x8370
+        Clamp = 0x812F
     }
 
     public enum GetIntegerMode

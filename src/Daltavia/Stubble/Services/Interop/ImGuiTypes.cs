@@ -55,10 +55,7 @@ namespace Syvidor.Daltavia.Stubble.Services.Interop
     /// </summary>
     public enum ImGuiCond
     {
-        Default = N.ImGuiCond.None,
-        Always = N.ImGuiCond.Always,
-        Once = N.ImGuiCond.Once,
-        FirstUseEver = N.ImGuiCond.FirstUseEver
+        Default = N.ImGuiCond.None
     }
 
     [Flags]
