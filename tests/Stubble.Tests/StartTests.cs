@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -101,12 +103,48 @@ namespace Stubble.Tests
             Assert.True(double.Parse(seen[2]) > double.Parse(seen[1]));
             Assert.Equal("320", seen[3]);
             Assert.Contains("Launching demo!", File.ReadAllText(Path.Combine(Path.GetTempPath(), "demo.log")));
+        }
 
-            // The same demo through the Veldrid renderer that launcher.txt names.
-            File.Delete(Path.Combine(dir, "seen.txt"));
-            File.WriteAllText(Path.Combine(dir, "launcher.txt"), "Renderer=Veldrid_GL\n");
-            Assert.Equal(0, Player(dir, false, "-s", "-w", "-dim", "320", "180", Path.Combine(dir, "stubble_dump.lua")).code);
-            Assert.StartsWith("20 ", File.ReadAllText(Path.Combine(dir, "seen.txt")));
+        /// <summary>
+        /// A demo that clears its frames to one colour plays until the test has seen the middle of
+        /// the screen, where the player centres its window: first with the classic renderer, then
+        /// with the Veldrid one that launcher.txt names.
+        /// </summary>
+        [WindowFact]
+        public void VeldridRendererNamedByTheLauncherFileDrawsTheSameFrames()
+        {
+            var renderers = PlayerWindow.Run(() => new[] { RendererKind.VeldridGl, RendererKind.Classic }
+                .Select(kind => RendererFactory.Create(kind, PlayerWindow.Input, new GenericLog(_ => { }, _ => { }, _ => { })).GetType()).ToArray());
+            Assert.Equal(new[] { typeof(VeldridRenderer), typeof(StubbleRenderer) }, renderers);
+
+            string dir = Folder("renderers");
+            File.WriteAllText(Path.Combine(dir, "stubble_dump.lua"),
+                "stubble = { load_resource_and_render_loader = function() return false end }\n" +
+                "function run_frame() gl.ClearColor(0.2, 0.6, 0.4, 1) gl.Clear(16384) return io.open('seen.txt') == nil and platform:get_time_s() < 60 end\n");
+            var seen = new List<Color>();
+            foreach (string launcher in new[] { "", "Renderer=Veldrid_GL\n" })
+            {
+                File.WriteAllText(Path.Combine(dir, "launcher.txt"), launcher);
+                File.Delete(Path.Combine(dir, "seen.txt"));
+                var middle = Task.Run(() =>
+                {
+                    var screen = Screen.PrimaryScreen.Bounds;
+                    var colour = Color.Black;
+                    using (var shot = new Bitmap(1, 1))
+                    using (var graphics = Graphics.FromImage(shot))
+                        for (var watch = Stopwatch.StartNew(); colour.G < 100 && watch.Elapsed.TotalSeconds < 30; Thread.Sleep(100))
+                        {
+                            graphics.CopyFromScreen(screen.Width / 2, screen.Height / 2, 0, 0, shot.Size);
+                            colour = shot.GetPixel(0, 0);
+                        }
+                    File.WriteAllText(Path.Combine(dir, "seen.txt"), colour.ToString());
+                    return colour;
+                });
+                Assert.Equal(0, Player(dir, false, "-s", "-w", "-dim", "320", "180", Path.Combine(dir, "stubble_dump.lua")).code);
+                seen.Add(middle.Result);
+            }
+            Assert.Equal(Color.FromArgb(51, 153, 102), seen[0]);
+            Assert.Equal(seen[0], seen[1]);
         }
 
         [WindowFact]
