@@ -39,7 +39,7 @@ namespace Syvidor.Daltavia.Stubble.Video
         private Process _ffmpeg;
         private Stream _video;
         private FileStream _audio;
-        private string _videoPath, _audioPath;
+        private string _outputPath, _videoPath, _audioPath;
         private byte[] _frame;
         private long _frames;
         private int _audioSamplesPerFrame;
@@ -65,12 +65,12 @@ namespace Syvidor.Daltavia.Stubble.Video
             Settings = settings;
             try
             {
-                string output = Path.GetFullPath(settings.OutputFilename);
+                _outputPath = Path.GetFullPath(settings.OutputFilename);
                 // Fails here, before ffmpeg starts, when the output cannot be written.
-                File.Create(output).Dispose();
-                File.Delete(output);
-                _videoPath = output + ".video.mp4";
-                _audioPath = output + ".audio.raw";
+                File.Create(_outputPath).Dispose();
+                File.Delete(_outputPath);
+                _videoPath = _outputPath + ".video.mp4";
+                _audioPath = _outputPath + ".audio.raw";
                 _audio = File.Create(_audioPath);
                 _ffmpeg = StartFfmpeg("-f rawvideo -pix_fmt rgba -s " + settings.Width + "x" + settings.Height + " -r " + settings.Fps + " -i - " +
                     "-vf vflip -c:v libx264 -b:v " + settings.VideoBitrate + " -profile:v " + settings.Profile + " -level " + settings.Level +
@@ -127,12 +127,11 @@ namespace Syvidor.Daltavia.Stubble.Video
             _audio.Dispose();
             _audio = null;
 
-            string output = Path.GetFullPath(Settings.OutputFilename);
             if (encoded && _audioSamplesPerFrame > 0)
             {
                 int rate = (int)Math.Round(_audioSamplesPerFrame / 2.0 * Settings.Fps);
                 using (var mux = StartFfmpeg("-i " + Quote(_videoPath) + " -f s16le -ar " + rate + " -ac 2 -i " + Quote(_audioPath) +
-                    " -map 0:v -map 1:a -c:v copy -c:a aac -b:a 192k " + Quote(output), false))
+                    " -map 0:v -map 1:a -c:v copy -c:a aac -b:a 192k " + Quote(_outputPath), false))
                 {
                     mux.WaitForExit();
                     encoded = mux.ExitCode == 0;
@@ -140,7 +139,7 @@ namespace Syvidor.Daltavia.Stubble.Video
             }
             else if (encoded)
             {
-                File.Copy(_videoPath, output, true);
+                File.Copy(_videoPath, _outputPath, true);
             }
             if (!encoded)
                 DemoPlayer.Instance.Log?.Error("The video encoder failed: " + _ffmpegErrors);
