@@ -225,13 +225,13 @@ namespace Un4seen.Bass
                 return Fail(BASSError.BASS_ERROR_HANDLE);
             if (channel.IsDecodeOnly)
                 return Fail(BASSError.BASS_ERROR_DECODE);
+            channel.Rebase(true);
             if (restart)
             {
                 channel.BasePosition = 0;
                 channel.Data.EndSignalled = false;
             }
             channel.Paused = false;
-            channel.Rebase(true);
             return Ok();
         }
 
@@ -302,9 +302,9 @@ namespace Un4seen.Bass
             long bytes = BASS_ChannelSeconds2Bytes(handle, seconds);
             if (seconds < 0 || bytes >= channel.Length)
                 return Fail(BASSError.BASS_ERROR_POSITION);
+            channel.Rebase(channel.Clock.IsRunning);
             channel.BasePosition = bytes;
             channel.Data.EndSignalled = false;
-            channel.Rebase(channel.Clock.IsRunning);
             return Ok();
         }
 

@@ -98,13 +98,17 @@ namespace Stubble.Tests
                     var found = new List<double> { scripts.RunCode("return loaded").Boolean ? 1 : 0, scripts.RunCode("return platform.demo_length").Number };
                     PlayerWindow.Player.IsPaused = false;
                     audio.Play();
+                    Thread.Sleep(300);
                     scripts.RunCode("platform:set_time_s(1.25)");
+                    found.Add(scripts.RunCode("return platform:get_time_s()").Number);
                     Thread.Sleep(100);
                     found.Add(audio.StreamPositionInSeconds);
                     found.Add(scripts.RunCode("return platform:get_time_s()").Number);
                     scripts.ExecutionScope = "scope";
                     found.Add(scripts.RunCode("return platform.demo_length").Number);
+                    double playing = PlayerWindow.Player.Time;
                     PlayerWindow.Player.IsPaused = true;
+                    found.Add(PlayerWindow.Player.Time - playing);
                     return found;
                 }
                 finally
@@ -114,9 +118,11 @@ namespace Stubble.Tests
             });
             Assert.Equal(1, results[0]);
             Assert.Equal(2.0, results[1], 3);
-            Assert.InRange(results[2], 1.3, 1.6);
-            Assert.InRange(results[3] - results[2], -0.05, 0.05);
-            Assert.Equal(10.0, results[4]);
+            Assert.InRange(results[2], 1.25, 1.29);
+            Assert.InRange(results[3], 1.3, 1.6);
+            Assert.InRange(results[4] - results[3], -0.05, 0.05);
+            Assert.Equal(10.0, results[5]);
+            Assert.InRange(results[6], 0, 0.04);
         }
 
         [WindowFact]
