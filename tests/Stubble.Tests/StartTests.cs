@@ -178,21 +178,37 @@ namespace Stubble.Tests
                 writer.Write(text);
         }
 
+        /// <summary>
+        /// The loader draws a blue top half for twelve frames before the show starts; the input
+        /// path is relative to the player's working directory.
+        /// </summary>
         [WindowFact]
         public async Task VideoExportWritesEveryFrameBesideTheInput()
         {
             string dir = Folder("video-demo");
             File.WriteAllText(Path.Combine(dir, "stubble_dump.lua"), CountingDemo.Replace("load_resource_and_render_loader = function() return false end",
-                $"load_resource_and_render_loader = function() platform:load_audio_stream({{ [[{AudioTests.Wave("video.wav", 2)}]] }}) return false end"));
+                "load_resource_and_render_loader = function() loads = (loads or 0) + 1\n" +
+                "gl.Enable(3089) gl.Scissor(0, 90, 320, 90) gl.ClearColor(0, 0, 1, 1) gl.Clear(16384) gl.Disable(3089)\n" +
+                $"if loads == 1 then platform:load_audio_stream({{ [[{AudioTests.Wave("video.wav", 2)}]] }}) end return loads < 12 end"));
             var confirmed = Confirm("Video export");
-            var run = Player(dir, false, "-s", "-w", "-dim", "320", "180", "-video", Path.Combine(dir, "stubble_dump.lua"));
+            var run = Player(Path.GetDirectoryName(dir), false, "-s", "-w", "-dim", "320", "180", "-video", Path.Combine("video-demo", "stubble_dump.lua"));
             await confirmed;
             Assert.Equal(0, run.code);
-            string probe = VideoTests.Probe(Path.Combine(dir, "Stubble.mp4"));
-            // The loading frame and the twenty frames of run_frame, at the dialog's 60 fps.
+            string video = Path.Combine(dir, "Stubble.mp4");
+            string probe = VideoTests.Probe(video);
+            // The twelve loading frames and the twenty frames of run_frame, at the dialog's 60 fps.
             Assert.Contains("codec_name=h264|width=320|height=180|r_frame_rate=60/1", probe);
-            Assert.Contains("nb_read_frames=21", probe);
+            Assert.Contains("nb_read_frames=32", probe);
             Assert.Contains("codec_name=aac", probe);
+
+            var rgb = VideoTests.FirstFrame(video);
+            GraphicsTests.AssertNear(new byte[] { 0, 0, 255 }, rgb.Skip((20 * 320 + 160) * 3).Take(3).ToArray(), 12);
+            GraphicsTests.AssertNear(new byte[] { 0, 0, 0 }, rgb.Skip((160 * 320 + 160) * 3).Take(3).ToArray(), 12);
+
+            // The sound starts with the show, after the loading frames: 12 / 60 s.
+            var sound = VideoTests.Run("ffmpeg", $"-v error -i \"{video}\" -map 0:a -f s16le -ac 1 -");
+            int first = Enumerable.Range(0, sound.Length / 2).First(i => Math.Abs(BitConverter.ToInt16(sound, i * 2)) > 100);
+            Assert.InRange(first / 44100.0, 0.2, 0.2 + 1 / 60.0);
         }
     }
 }

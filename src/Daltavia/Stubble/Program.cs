@@ -209,6 +209,7 @@ namespace Syvidor.Daltavia.Stubble
 				_log.Error("Invalid path: '" + path + "'.");
 				return false;
 			}
+			path = Path.GetFullPath(path);
 			if (IsLuaFile(path))
 			{
 				_runMode = RunMode.RunFromFileSystem;
@@ -224,7 +225,7 @@ namespace Syvidor.Daltavia.Stubble
 			// name is relative, so the file is written there.
 			if (_arguments.RenderToVideo)
 			{
-				Environment.CurrentDirectory = Path.GetDirectoryName(Path.GetFullPath(path));
+				Environment.CurrentDirectory = Path.GetDirectoryName(path);
 			}
 
 			return true;

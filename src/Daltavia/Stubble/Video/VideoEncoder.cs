@@ -103,7 +103,12 @@ namespace Syvidor.Daltavia.Stubble.Video
             if (samples != null && samples.Length > 0)
             {
                 if (_audioSamplesPerFrame == 0)
+                {
                     _audioSamplesPerFrame = samples.Length;
+                    // The frames before the first samples, those of the loading phase, get silence,
+                    // so the sound starts with the show as it does in live play.
+                    _audio.Write(new byte[(_frames - 1) * samples.Length * 2], 0, (int)(_frames - 1) * samples.Length * 2);
+                }
                 var bytes = new byte[samples.Length * 2];
                 Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
                 _audio.Write(bytes, 0, bytes.Length);
