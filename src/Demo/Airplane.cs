@@ -171,16 +171,17 @@ namespace Syvidor.Demo
 		}
 
 		/// <summary>
-		/// The scene export that wrote this method is missing; it builds, with placeholder
-		/// resources, exactly the nodes this class reads: 29 cameras, the light and its positions,
-		/// the runway, clouds, logo and birdyplane, and the airplane with its cockpit, interior,
-		/// plane parts, the earboys under cloner, nosegirl and kevin.
+		/// The scene export that wrote this method is missing; it builds, as the export names
+		/// them (an object's mesh is its name + "_obj", its texture "_empty_texture"), exactly the
+		/// nodes this class reads: 29 cameras, the light and its positions, the runway, clouds,
+		/// logo and birdyplane, and the airplane with its cockpit, interior, plane parts, the
+		/// earboys under cloner with the QR code whose mesh Initialize swaps, nosegirl and kevin.
 		/// </summary>
 		void InitializeNodes()
 		{
-			const string MeshName = "placeholder_obj", TextureName = "_empty_texture";
+			const string TextureName = "_empty_texture";
 			Func<SceneNode, string, SceneNode> node = Jco.NewNull;
-			Func<SceneNode, string, ObjectNode> part = (parent, name) => Jco.NewObject(parent, name, MeshName, TextureName);
+			Func<SceneNode, string, ObjectNode> part = (parent, name) => Jco.NewObject(parent, name, name + "_obj", TextureName);
 
 			root = Jco.MakeSceneObject("Airplane", RootShaderName, true);
 			cameras = new SceneNode[29];
@@ -225,16 +226,17 @@ namespace Syvidor.Demo
 			node(airplane, "lightpos_inside");
 			node(airplane, "lightpos_insideback");
 
-			// Earboys left and right of the aisle lean apart; 45, 60, 61 and 68 do not lean.
+			// Earboys left and right of the aisle lean apart; 45, 60 and 61 do not lean.
 			var earboyBodies = new Dictionary<string, SceneNode>();
-			var earboys = node(airplane, "cloner");
+			cloner = node(airplane, "cloner");
 			foreach (var name in new[] { "earboy_1", "earboy_2", "earboy_45", "earboy_60", "earboy_61", "earboy_68" })
 			{
-				var earboy = node(earboys, name);
+				var earboy = node(cloner, name);
 				if (name == "earboy_2")
 					earboy.amatrix = mat4.translate(-200f, 0f, 0f);
 				var body = part(earboy, "geo_earboy_body");
 				var head = part(body, "geo_earboy_head");
+				part(body, "geo_earboy_qrcode");
 				foreach (var piece in new[] { "geo_earboy_cap", "geo_earboy_ear_l", "geo_earboy_ear_r", "geo_earboy_mouth" })
 					part(head, piece);
 				part(part(part(body, "geo_earboy_leg_l_001"), "geo_earboy_leg_l_002"), "geo_earboy_leg_l_003");
@@ -246,10 +248,12 @@ namespace Syvidor.Demo
 			node(earboyBodies["earboy_60"], "heartparticles1");
 			node(earboyBodies["earboy_61"], "heartparticles2");
 			part(earboyBodies["earboy_45"], "heart_particle_prototype");
-			part(node(earboyBodies["earboy_68"].children["geo_earboy_head"], "pukesource"), "pukecloud");
+			pukeBoy = cloner.children["earboy_68"];
+			pukeParticleSource = node(earboyBodies["earboy_68"].children["geo_earboy_head"], "pukesource");
+			part(pukeParticleSource, "pukecloud");
 
-			var girl = node(airplane, "nosegirl");
-			var girlBody = part(girl, "geo_nosegirl_body_001");
+			nosegirl = node(airplane, "nosegirl");
+			var girlBody = part(nosegirl, "geo_nosegirl_body_001");
 			var girlHead = part(part(girlBody, "geo_nosegirl_neck"), "geo_nosegirl_head");
 			foreach (var piece in new[] { "geo_nosegirl_hair_side", "geo_nosegirl_hair_back", "geo_nosegirl_mouth", "geo_nosegirl_nose" })
 				part(girlHead, piece);
@@ -257,20 +261,20 @@ namespace Syvidor.Demo
 			var girlHand = part(part(part(girlBody, "geo_nosegirl_arm_r_001"), "geo_nosegirl_arm_r_002"), "geo_nosegirl_arm_r_003");
 			part(girlHand, "lifevest");
 			part(girlHand, "manual");
-			part(part(girl, "geo_servingtrolley"), "spidercheese");
-			part(airplane, "nosegirlparticlehideplane");
-			node(airplane, "nosegirlparticlesource");
+			part(part(nosegirl, "geo_servingtrolley"), "spidercheese");
+			nosegirlparticlehideplane = part(airplane, "nosegirlparticlehideplane");
+			nosegirlparticlesource = node(airplane, "nosegirlparticlesource");
 			part(airplane, "flower_prototype");
 
-			var scaler = node(node(airplane, "kevin_0"), "kevinScaler");
-			var kevinHead = part(scaler, "head");
+			kevin = node(node(airplane, "kevin_0"), "kevinScaler");
+			var kevinHead = part(kevin, "head");
 			var teeth = node(kevinHead, "teeth");
 			for (int i = 1; i <= 13; i++)
 				part(teeth, "tooth_" + i);
 			part(kevinHead, "eye_L");
 			part(kevinHead, "eye_R");
 			foreach (var limb in new[] { "arm_L", "arm_R", "leg_L", "leg_R" })
-				part(scaler, limb);
+				part(kevin, limb);
 		}
 
 		public void Initialize()

@@ -43,15 +43,17 @@ namespace Syvidor.Demo
         }
 
         /// <summary>
-        /// The scene export that wrote this method is missing; it builds, with placeholder
-        /// resources, the nodes Execute reads: the root, its camera, the light and the shadow
-        /// buffer the light's cube map is drawn into.
+        /// The scene export that wrote this method is missing; it builds, as the export names
+        /// them, the nodes the class declares: the root, its camera, the plane, the cloner, the
+        /// light and the shadow buffer the light's cube map is drawn into.
         /// </summary>
         public void InitializeNodes()
         {
             shadowFbo = Framebuffer.make(2048, 1536);
             root = Jco.MakeSceneObject("Jingle3_landscape_export_smalltest", RootShaderName, true);
             camera = Jco.NewCamera(root, "camera");
+            plane = Jco.NewObject(root, "plane", "plane_obj", "_empty_texture");
+            cloner = Jco.NewNull(root, "cloner");
             light = Jco.NewPointlight(root, "light");
             cameras = new SceneNode[] { camera };
         }

@@ -150,16 +150,17 @@ namespace Syvidor.Demo
 			return val;
 		}
 		/// <summary>
-		/// The scene export that wrote this method is missing; it builds, with placeholder
-		/// resources, exactly the nodes this class reads: the cameras with camScanner, the light,
-		/// the queue of earboy0..earboy10 and kevin_0 under cloner, the pelvis head, the security
-		/// table's monitor and the ground plane.
+		/// The scene export that wrote this method is missing; it builds, as the export names
+		/// them (an object's mesh is its name + "_obj", its texture "_empty_texture"), exactly the
+		/// nodes this class reads and declares: the cameras with camScanner, the light, the queue
+		/// of earboy0..earboy10 and kevin_0 under cloner, the pelvis head, the security table's
+		/// monitor, the ground plane and the groups of the hall.
 		/// </summary>
 		void InitializeNodes()
 		{
-			const string MeshName = "placeholder_obj", TextureName = "_empty_texture";
+			const string TextureName = "_empty_texture";
 			Func<SceneNode, string, SceneNode> node = Jco.NewNull;
-			Func<SceneNode, string, ObjectNode> part = (parent, name) => Jco.NewObject(parent, name, MeshName, TextureName);
+			Func<SceneNode, string, ObjectNode> part = (parent, name) => Jco.NewObject(parent, name, name + "_obj", TextureName);
 			Func<SceneNode, string, SceneNode> chain = (parent, name) =>
 				part(part(part(parent, name + "_001"), name + "_002"), name + "_003");
 
@@ -176,6 +177,9 @@ namespace Syvidor.Demo
 			for (int i = 0; i <= 10; i++)
 			{
 				var body = part(node(cloner, "earboy" + i), "geo_earboy_body");
+				// The matte plane, which writes no depth, is drawn before the parts that do.
+				if (i < 2)
+					part(body, "geo_smugglingplane");
 				var head = part(body, "geo_earboy_head");
 				part(head, "geo_earboy_cap");
 				part(head, "geo_earboy_ear_l");
@@ -184,24 +188,27 @@ namespace Syvidor.Demo
 				chain(body, "geo_earboy_arm_r");
 				chain(body, "geo_earboy_leg_l");
 				chain(body, "geo_earboy_leg_r");
-				if (i < 2)
-					part(body, "geo_smugglingplane");
 			}
-			var scaler = node(node(cloner, "kevin_0"), "kevinScaler");
-			var kevinHead = part(scaler, "head");
+			kevin = node(node(cloner, "kevin_0"), "kevinScaler");
+			part(kevin, "geo_smugglingplane");
+			var kevinHead = part(kevin, "head");
 			var teeth = node(kevinHead, "teeth");
 			for (int i = 1; i <= 13; i++)
 				part(teeth, "tooth_" + i);
 			part(kevinHead, "eye_L");
 			part(kevinHead, "eye_R");
-			foreach (var limb in new[] { "arm_L", "arm_R", "leg_L", "leg_R", "geo_smugglingplane" })
-				part(scaler, limb);
+			foreach (var limb in new[] { "arm_L", "arm_R", "leg_L", "leg_R" })
+				part(kevin, limb);
 
 			mcpelvis = node(root, "mcpelvis");
 			part(part(node(mcpelvis, "torso"), "pelvisHead"), "chin");
 			securitytable = node(root, "securitytable");
 			part(securitytable, "geo_securitytable_monitorscreen_active");
 			securitygroundplane = part(root, "securitygroundplane");
+			flowerBase = part(root, "flowerBase");
+			dupe = node(root, "dupe"); dupe_1 = node(root, "dupe_1"); dupe_2 = node(root, "dupe_2");
+			monitorrow = node(root, "monitorrow"); separators = node(root, "separators"); boxes = node(root, "boxes");
+			securitybelt = node(root, "securitybelt"); scanner = node(root, "scanner");
 		}
 
 		public void Initialize()

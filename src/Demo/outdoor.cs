@@ -277,15 +277,16 @@ namespace Syvidor.Demo
 		}
 
 		/// <summary>
-		/// The scene export that wrote this method is missing; it builds, with placeholder
-		/// resources, exactly the nodes this class reads: 32 cameras, the light and its six
-		/// positions, terrain, greetings, party stuff, the pelvis, kevin, the soccer ball, the
-		/// flames and the 80 falling earboy parts and heads.
+		/// The scene export that wrote this method is missing; it builds, as the export names
+		/// them (an object's mesh is its name + "_obj", its texture "_empty_texture"), exactly the
+		/// nodes this class reads: 32 cameras, the light and its six positions, terrain,
+		/// greetings, party stuff, the pelvis, kevin, the soccer ball, the flames and the 80
+		/// falling earboy parts and heads.
 		/// </summary>
 		private void InitializeNodes() {
-			const string MeshName = "placeholder_obj", TextureName = "_empty_texture";
+			const string TextureName = "_empty_texture";
 			Func<SceneNode, string, SceneNode> node = Jco.NewNull;
-			Func<SceneNode, string, ObjectNode> part = (parent, name) => Jco.NewObject (parent, name, MeshName, TextureName);
+			Func<SceneNode, string, ObjectNode> part = (parent, name) => Jco.NewObject (parent, name, name + "_obj", TextureName);
 			Func<SceneNode, string, SceneNode> kevinScaler = (parent, name) => {
 				var scaler = node (node (parent, name), "kevinScaler");
 				foreach (var limb in new[] { "head", "arm_L", "arm_R", "leg_L", "leg_R" }) part (scaler, limb);
@@ -299,7 +300,7 @@ namespace Syvidor.Demo
 			cam9 = cameras [8]; cam10 = cameras [9]; cam11 = cameras [10]; cam12 = cameras [11]; cam13 = cameras [12]; cam14 = cameras [13]; cam15 = cameras [14]; cam16 = cameras [15];
 			cam17 = cameras [16]; cam18 = cameras [17]; cam19 = cameras [18]; cam20 = cameras [19]; cam21 = cameras [20]; cam22 = cameras [21]; cam23 = cameras [22]; cam24 = cameras [23];
 			cam25 = cameras [24]; cam26 = cameras [25]; cam27 = cameras [26]; cam28 = cameras [27]; cam29 = cameras [28]; cam30 = cameras [29]; cam31 = cameras [30]; cam32 = cameras [31];
-			Jco.NewPointlight (root, "light");
+			thelight = Jco.NewPointlight (root, "light");
 			lightpos1 = node (root, "lightpos1"); lightpos2 = node (root, "lightpos2"); lightpos3 = node (root, "lightpos3");
 			lightpos4 = node (root, "lightpos4"); lightpos5 = node (root, "lightpos5"); lightpos6 = node (root, "lightpos6");
 
@@ -320,20 +321,20 @@ namespace Syvidor.Demo
 			castle = node (partystuff, "huepfburg2");
 			part (castle, "bouncekevin3");
 			part (castle, "bouncekevin4");
-			var girl = node (partystuff, "nosegirl");
-			var girlHead = part (part (girl, "geo_nosegirl_neck"), "geo_nosegirl_head");
+			nosegirl = node (partystuff, "nosegirl");
+			var girlHead = part (part (nosegirl, "geo_nosegirl_neck"), "geo_nosegirl_head");
 			foreach (var piece in new[] { "geo_nosegirl_hair_side", "geo_nosegirl_hair_back", "geo_nosegirl_mouth", "geo_nosegirl_nose" }) part (girlHead, piece);
-			part (girl, "geo_nosegirl_arm_l_001");
-			part (girl, "geo_nosegirl_arm_r_001");
+			part (nosegirl, "geo_nosegirl_arm_l_001");
+			part (nosegirl, "geo_nosegirl_arm_r_001");
 
 			mcpelvis = node (root, "mcpelvis");
-			var scaler = kevinScaler (root, "kevin_0");
-			kevin_0 = scaler.parent;
-			var teeth = node (scaler.children ["head"], "teeth");
+			kevin = kevinScaler (root, "kevin_0");
+			kevin_0 = kevin.parent;
+			var teeth = node (kevin.children ["head"], "teeth");
 			for (int i = 1; i <= 13; i++) part (teeth, "tooth_" + i);
-			part (scaler.children ["head"], "eye_L");
-			part (scaler.children ["head"], "eye_R");
-			part (scaler, "parachute");
+			part (kevin.children ["head"], "eye_L");
+			part (kevin.children ["head"], "eye_R");
+			part (kevin, "parachute");
 			soccer = node (root, "soccer");
 			part (soccer, "khead_ball");
 

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using MoonSharp.Interpreter;
 using Syvidor.Daltavia.Stubble.InteropTypes;
+using Syvidor.Demo;
 using Xunit;
 
 namespace Stubble.Tests
@@ -17,7 +19,7 @@ namespace Stubble.Tests
     public class SceneNodeTests
     {
         private const int Width = 160, Height = 90;
-        internal static readonly byte[] PlaceholderColour = { 0, 128, 255, 255 };
+        internal static readonly byte[] PlaceholderColour = { 0, 128, 255, 255 }, ObjectColour = { 255, 0, 128, 255 };
 
         internal static string DemoSource(string type)
         {
@@ -27,25 +29,36 @@ namespace Stubble.Tests
 
         /// <summary>
         /// Lua that binds one placeholder mesh, shader and texture under every identifier-like
-        /// string of the node's source, and under the names Jco's passes use.
+        /// string of the node's source, under each string followed by a number where the source
+        /// adds one, each also with "_obj" as the export names an object's mesh, and under the
+        /// names Jco's passes use. The objects' texture "_empty_texture" has its own colour, and
+        /// the shader, with a sampler for each of an object's four texture slots, draws every mesh
+        /// over the whole target, so the objects' colour shows in the output whenever the node
+        /// draws one. A "_fixed_obj" mesh is a mesh of its own.
         /// </summary>
         internal static string PlaceholderResources(string type)
         {
             string dir = Path.GetDirectoryName(GraphicsTests.TempFile("quad.obj", LuaPlatformTests.QuadObj));
-            File.WriteAllText(Path.Combine(dir, "placeholder.vs"), "#version 120\nattribute vec3 pos; attribute vec2 txc; uniform mat4 m0; uniform mat4 m1; uniform mat4 m2; varying vec2 uv;\n" +
-                "void main(){ uv = txc; gl_Position = m0 * m1 * m2 * vec4(pos, 1.0); }");
-            File.WriteAllText(Path.Combine(dir, "placeholder.fs"), "#version 120\nuniform sampler2D iChannel0; varying vec2 uv; void main(){ gl_FragColor = texture2D(iChannel0, uv); }");
+            File.WriteAllText(Path.Combine(dir, "placeholder.vs"), "#version 120\nattribute vec3 pos; attribute vec2 txc; varying vec2 uv;\n" +
+                "void main(){ uv = txc; gl_Position = vec4(pos, 1.0); }");
+            File.WriteAllText(Path.Combine(dir, "placeholder.fs"), "#version 120\nuniform sampler2D iChannel0, iChannel1, iChannel2, iChannel3; varying vec2 uv;\n" +
+                "void main(){ gl_FragColor = texture2D(iChannel0, uv) * step(-1.0, texture2D(iChannel1, uv).r + texture2D(iChannel2, uv).r + texture2D(iChannel3, uv).r); }");
             LuaPlatformTests.Png("placeholder.png", Color.FromArgb(PlaceholderColour[0], PlaceholderColour[1], PlaceholderColour[2]));
-            var names = Regex.Matches(DemoSource(type), "\"([A-Za-z0-9_]+)\"").Cast<Match>().Select(m => m.Groups[1].Value)
-                .Concat(new[] { "quad", "placeholder_obj", "_empty_texture", "volumelight", "blit", "depthonly", "environment" }).Distinct();
+            LuaPlatformTests.Png("object.png", Color.FromArgb(ObjectColour[0], ObjectColour[1], ObjectColour[2]));
+            string source = DemoSource(type);
+            var names = Regex.Matches(source, "\"([A-Za-z0-9_]+)\"").Cast<Match>().Select(m => m.Groups[1].Value)
+                .Concat(Regex.Matches(source, "\"([A-Za-z_]+)\" *\\+").Cast<Match>().SelectMany(m => Enumerable.Range(0, 81).Select(i => m.Groups[1].Value + i)))
+                .SelectMany(name => new[] { name, name + "_obj" })
+                .Concat(new[] { "quad", "_empty_texture", "volumelight", "blit", "depthonly", "environment" }).Distinct();
             string list = string.Join(", ", names.Select(n => $"'{n}'"));
             return "meshes = {} shaders = {} textures = {}\n" +
-                $"local mesh = Mesh.makeFromFile([[{dir}/quad.obj]]) local shader = Shader.makeFromFiles([[{dir}/placeholder.vs]], [[{dir}/placeholder.fs]]) local texture = Texture.makeFromFile([[{dir}/placeholder.png]])\n" +
+                $"local mesh, fixed = Mesh.makeFromFile([[{dir}/quad.obj]]), Mesh.makeFromFile([[{dir}/quad.obj]]) local shader = Shader.makeFromFiles([[{dir}/placeholder.vs]], [[{dir}/placeholder.fs]])\n" +
+                $"local texture, objects = Texture.makeFromFile([[{dir}/placeholder.png]]), Texture.makeFromFile([[{dir}/object.png]])\n" +
                 "function bind_mesh_to_name(name, path) meshes[name] = mesh end\n" +
                 "function bind_shader_to_name(name, vs, fs) shaders[name] = shader end\n" +
-                "function bind_texture_to_name(name, path) textures[name] = texture end\n" +
+                "function bind_texture_to_name(name, path) textures[name] = name == '_empty_texture' and objects or texture end\n" +
                 "function print(text) end\n" +
-                $"for _, name in ipairs({{ {list} }}) do meshes[name] = mesh shaders[name] = shader textures[name] = texture end\n";
+                $"for _, name in ipairs({{ {list} }}) do meshes[name] = name:find('_fixed_obj$') and fixed or mesh shaders[name] = shader bind_texture_to_name(name) end\n";
         }
 
         /// <summary>
@@ -82,7 +95,7 @@ namespace Stubble.Tests
         {
             var seen = RunNode("Tower", "node:set_input('cam', 3) node:set_input('arms', 1)",
                 "node:set_input('cam', 40) node:set_input('fbokaiser1', Framebuffer.make(8, 8))");
-            Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
+            Assert.All(seen, pixel => Assert.Equal(ObjectColour, pixel));
         }
 
         [WindowFact]
@@ -93,25 +106,29 @@ namespace Stubble.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 255 }, seen[1]);
         }
 
+        /// <summary>
+        /// The turntable and the rows have textures of their own, which show the placeholder's
+        /// colour.
+        /// </summary>
         [WindowFact]
         public void Jingle1MorphsTheTurntable()
         {
             var seen = RunNode("Jingle1_bentturntable", "node:set_input('morphtarget', 1) node:set_input('morphblend', 0.5)", "node:set_input('camidx', 1)");
-            Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
+            Assert.All(seen, pixel => Assert.Equal(PlaceholderColour, pixel));
         }
 
         [WindowFact]
         public void Jingle2SlidesItsRows()
         {
             var seen = RunNode("Jingle2_rastercompany", "node:set_input('rowidx', 1)", "node:set_input('rowidx', 2)");
-            Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
+            Assert.All(seen, pixel => Assert.Equal(PlaceholderColour, pixel));
         }
 
         [WindowFact]
         public void Jingle3LandscapeAndItsSmallTestRenderWithShadows()
         {
-            Assert.Equal(new byte[] { 255, 255, 255, 255 }, RunNode("Jingle3_landscape_export", "")[0]);
-            Assert.Equal(new byte[] { 255, 255, 255, 255 }, RunNode("Jingle3_landscape_export_smalltest", "", "")[1]);
+            Assert.Equal(ObjectColour, RunNode("Jingle3_landscape_export", "")[0]);
+            Assert.Equal(ObjectColour, RunNode("Jingle3_landscape_export_smalltest", "")[0]);
         }
 
         [WindowFact]
@@ -122,7 +139,17 @@ namespace Stubble.Tests
                 "node:set_input('noseable', 6) node:set_input('earblean', 1) node:set_input('cam', 12) node:set_input('lightidx', 1)",
                 "node:set_input('inflight', 2) node:set_input('noseable', 11) node:set_input('cam', 26) node:set_input('logo', 1)",
                 "node:set_input('noseable', -1) node:set_input('inflight', 3)");
-            Assert.Equal(new byte[] { 200, 222, 255, 255 }, seen[2]);
+            Assert.All(seen, pixel => Assert.Equal(ObjectColour, pixel));
+
+            // Initialize swaps the earboys' QR code mesh for the fixed one.
+            var swapped = PlayerWindow.Run(() =>
+            {
+                var airplane = ((CSharpNodeWrapper)PlayerWindow.Scripts.RunCode("return node").UserData.Object).Target;
+                var cloner = (SceneNode)airplane.GetType().GetField("cloner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(airplane);
+                var qrcode = (ObjectNode)cloner.FindChildByName("geo_earboy_qrcode");
+                return new[] { qrcode.model.mesh, PlayerWindow.Scripts.RunCode("return meshes.geo_earboy_qrcode_fixed_obj").UserData.Object };
+            });
+            Assert.Same(swapped[1], swapped[0]);
         }
 
         [WindowFact]
@@ -133,7 +160,7 @@ namespace Stubble.Tests
                 "node:set_input('switch', 1) node:set_input('ebdrop', 81) node:set_input('light', 2)",
                 "node:set_input('switch', 2) node:set_input('kgreet', 1) node:set_input('cam', 31)",
                 "node:set_input('switch', 4) node:set_input('kland', -30)");
-            GraphicsTests.AssertNear(new byte[] { 82, 153, 179, 255 }, seen[3]);
+            Assert.All(seen, pixel => Assert.Equal(ObjectColour, pixel));
         }
 
         [WindowFact]
@@ -142,7 +169,7 @@ namespace Stubble.Tests
             var seen = RunNode("Security",
                 "node:set_input('curchar', 2) node:set_input('queuestep', 1) node:set_input('scannerzoom', 1)",
                 "node:set_input('curchar', 1) node:set_input('curcharstep', 2) node:set_input('punch', 3) node:set_input('alarm', 1)");
-            Assert.All(seen, pixel => Assert.Equal(255, pixel[3]));
+            Assert.Equal(ObjectColour, seen[0]);
         }
     }
 }
