@@ -106,6 +106,23 @@ namespace Stubble.Tests
         }
 
         /// <summary>
+        /// -dbg starts demo.log anew, the script sees its window's handle, and a script without
+        /// the loader function gets the player's own message.
+        /// </summary>
+        [WindowFact]
+        public void DebugLogStartsEmptyAndAScriptWithoutTheLoaderIsReported()
+        {
+            string dir = Folder("no-loader");
+            File.WriteAllText(Path.Combine(dir, "demo.log"), string.Concat(Enumerable.Repeat("an earlier run\n", 1000)));
+            File.WriteAllText(Path.Combine(dir, "stubble_dump.lua"), "stubble = {} io.open('handle.txt', 'w'):write(platform.window_handle):close()\n");
+            Player(dir, false, "-s", "-w", "-dbg", "stubble_dump.lua");
+            string log = File.ReadAllText(Path.Combine(dir, "demo.log"));
+            Assert.Contains("no function called 'load_resource_and_render_loader'. Invalid demo export!", log);
+            Assert.DoesNotContain("an earlier run", log);
+            Assert.NotEqual("0", File.ReadAllText(Path.Combine(dir, "handle.txt")));
+        }
+
+        /// <summary>
         /// A demo that clears its frames to one colour plays until the test has seen the middle of
         /// the screen, where the player centres its window: first with the classic renderer, then
         /// with the Veldrid one that launcher.txt names.

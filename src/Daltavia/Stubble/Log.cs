@@ -45,7 +45,7 @@ namespace Syvidor.Daltavia.Stubble
 
         public FileLog(string path)
         {
-            _stream = File.OpenWrite(path);
+            _stream = File.Create(path);
             _writer = new StreamWriter(_stream);
         }
 

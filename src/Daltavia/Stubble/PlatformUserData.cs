@@ -204,6 +204,7 @@ namespace Syvidor.Daltavia.Stubble
                 resources = resourceAccessor;
                 _encoder = encoder;
                 input = new LuaInputSource(inputSource, this);
+                window_handle = inputSource.WindowHandle.ToInt64();
             }
 
             #region Public API

@@ -478,8 +478,8 @@ namespace Syvidor.Daltavia.Stubble
 		private bool LoadResourceAndRender(ScriptManager scriptManager)
 		{
 			DynValue loaderFunc = scriptManager.GetGlobalTable("stubble")
-				.Get("load_resource_and_render_loader");
-			if (loaderFunc == null)
+				?.Get("load_resource_and_render_loader");
+			if (loaderFunc == null || loaderFunc.IsNil())
 				throw new ArgumentException("The loaded script has no function called 'load_resource_and_render_loader'. Invalid demo export!");
 			return loaderFunc.Function.Call().Boolean;
 		}

@@ -12,10 +12,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 	{
 		public vec4 x, y, z, w;
 
-		public float M11 => x.x; public float M12 => x.y; public float M13 => x.z; public float M14 => x.w;
-		public float M21 => y.x; public float M22 => y.y; public float M23 => y.z; public float M24 => y.w;
-		public float M31 => z.x; public float M32 => z.y; public float M33 => z.z; public float M34 => z.w;
-		public float M41 => w.x; public float M42 => w.y; public float M43 => w.z; public float M44 => w.w;
+		public float M14 => x.w;
 
 		/// <summary>
 		/// The sixteen values row by row.

@@ -9,9 +9,6 @@ namespace Syvidor.Daltavia.Stubble.Runtime
     {
         TObject GetOrCreate<TObject>(string key) where TObject : new();
         TObject GetOrCreate<TObject>(string key, Func<TObject> factory, Func<TObject, bool> isStale = null, Action<TObject> destroy = null);
-        TObject GetOrCreate<TObject>(string key, Func<TObject, bool> isStale, Action<TObject> destroy = null) where TObject : new();
-        TObject GetOrCreate<TObject>(string key, ILifetimeManager<TObject> mgr);
-        bool TryGet<TObject>(string key, out TObject res);
         void Set<TObject>(string key, TObject value);
         bool Remove(string key);
         bool ContainsKey(string key);
