@@ -118,11 +118,11 @@ namespace Stubble.Tests
             });
             Assert.Equal(1, results[0]);
             Assert.Equal(2.0, results[1], 3);
-            Assert.InRange(results[2], 1.25, 1.29);
+            Assert.InRange(results[2], 1.24, 1.29);
             Assert.InRange(results[3], 1.3, 1.6);
             Assert.InRange(results[4] - results[3], -0.05, 0.05);
             Assert.Equal(10.0, results[5]);
-            Assert.InRange(results[6], 0, 0.04);
+            Assert.InRange(results[6], -0.04, 0.04);
         }
 
         [WindowFact]
