@@ -107,7 +107,8 @@ namespace Syvidor.Daltavia.Stubble.Video
                     _audioSamplesPerFrame = samples.Length;
                     // The frames before the first samples, those of the loading phase, get silence,
                     // so the sound starts with the show as it does in live play.
-                    _audio.Write(new byte[(_frames - 1) * samples.Length * 2], 0, (int)(_frames - 1) * samples.Length * 2);
+                    var silence = new byte[(_frames - 1) * samples.Length * 2];
+                    _audio.Write(silence, 0, silence.Length);
                 }
                 var bytes = new byte[samples.Length * 2];
                 Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
