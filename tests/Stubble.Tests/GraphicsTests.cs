@@ -84,9 +84,23 @@ namespace Stubble.Tests
                 target.bind();
                 quad.render(0);
                 var pixels = new[] { PlayerWindow.Pixel(0, 0), PlayerWindow.Pixel(1, 0), PlayerWindow.Pixel(0, 1), PlayerWindow.Pixel(1, 1) };
+
+                // A shader made while another program is in use reads its second sampler from unit 1.
+                var green = Framebuffer.make(2, 2);
+                green.bind();
+                green.clear(0, 1, 0, 1);
+                var second = Quad.create();
+                second.shader = Shader.make("#version 120\nvoid main(){ gl_Position = gl_Vertex; }",
+                    "#version 120\nuniform sampler2D iChannel0; uniform sampler2D iChannel1; void main(){ vec2 uv = gl_FragCoord.xy / 2.0; gl_FragColor = vec4(texture2D(iChannel0, uv).r, texture2D(iChannel1, uv).gb, 1.0); }");
+                second.textures = new[] { green.colorTexture, texture };
+                target.bind();
+                second.render(0);
+                pixels = pixels.Concat(new[] { PlayerWindow.Pixel(1, 1) }).ToArray();
                 target.unbind();
                 target.discard();
+                green.discard();
                 quad.shader.discard();
+                second.shader.discard();
                 texture.discard();
                 return Tuple.Create(texture.width, texture.height, pixels);
             });
@@ -96,6 +110,7 @@ namespace Stubble.Tests
             Assert.Equal(new byte[] { 0, 255, 0, 255 }, result.Item3[1]);
             Assert.Equal(new byte[] { 0, 0, 255, 255 }, result.Item3[2]);
             Assert.Equal(new byte[] { 255, 255, 255, 255 }, result.Item3[3]);
+            Assert.Equal(new byte[] { 0, 255, 255, 255 }, result.Item3[4]);
         }
 
         /// <summary>
@@ -118,7 +133,7 @@ namespace Stubble.Tests
                 var mesh = Mesh.makeFromFile(path);
                 var shader = Shader.make(PassVertex, "#version 120\nvoid main(){ gl_FragColor = vec4(1.0, 0.0, 0.0, 0.5); }");
                 var target = Framebuffer.make(4, 4);
-                var found = new byte[6][];
+                var found = new byte[7][];
                 target.bind();
                 for (uint mode = 0; mode <= 4; mode++)
                 {
@@ -131,10 +146,18 @@ namespace Stubble.Tests
                 mesh.setKey("left");
                 Model.make(mesh, shader, new Texture[0], new float[0], new mat4[0], false, 0).render();
                 found[5] = PlayerWindow.Pixel(0, 2).Concat(PlayerWindow.Pixel(3, 2)).ToArray();
+
+                // A mesh made after this one was drawn does not take its place in the next draw.
+                var other = Mesh.make(3, new float[12], 2, new float[8], new float[12], new uint[] { 0, 1, 2, 0, 2, 3 });
+                target.clear(0, 0, 1, 1);
+                mesh.setKey("full");
+                Model.make(mesh, shader, new Texture[0], new float[0], new mat4[0], false, 0).render();
+                found[6] = PlayerWindow.Pixel(3, 2);
                 target.unbind();
                 target.discard();
                 shader.discard();
                 mesh.discard();
+                other.discard();
                 return Tuple.Create(mesh.getKeyCount(), found);
             });
             Assert.Equal(2, results.Item1);
@@ -145,6 +168,7 @@ namespace Stubble.Tests
             AssertNear(new byte[] { 255, 0, 128, 255 }, found[3]); // Premultiplied
             AssertNear(new byte[] { 0, 0, 0, 128 }, found[4]);     // Modulate
             Assert.Equal(new byte[] { 255, 0, 0, 128, 0, 0, 255, 255 }, found[5]);
+            Assert.Equal(new byte[] { 255, 0, 0, 128 }, found[6]);
         }
 
         /// <summary>

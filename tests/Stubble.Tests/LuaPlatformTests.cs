@@ -222,6 +222,9 @@ namespace Stubble.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static WeakReference MakeAndDrop() => new WeakReference(Shader.make(GraphicsTests.PassVertex, "void main(){ gl_FragColor = vec4(1.0); }"));
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void FailToLink() => Assert.Throws<InvalidOperationException>(() => Shader.make(GraphicsTests.PassVertex, "#version 120\nvarying vec4 unwritten; void main(){ gl_FragColor = unwritten; }"));
+
         [WindowFact]
         public void CollectedShaderIsDiscardedThroughThePreFrameQueue()
         {
@@ -233,12 +236,15 @@ namespace Stubble.Tests
             {
                 string before = PlayerWindow.Run(() => GL.Statistics);
                 var dropped = PlayerWindow.Run(() => Enumerable.Range(0, 4).Select(i => MakeAndDrop()).ToArray());
+                PlayerWindow.Run(() => { for (int i = 0; i < 4; i++) FailToLink(); });
                 for (int i = 0; i < 10 && dropped.Any(r => r.IsAlive); i++)
                 {
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                 }
                 Assert.NotEmpty(queue);
+                // A shader that failed to link deleted its objects already.
+                Assert.DoesNotContain(queue, action => action.Target is Shader shader && shader.prg != 0 && shader.texUniIdx == null);
                 string after = PlayerWindow.Run(() =>
                 {
                     while (queue.TryDequeue(out var action))

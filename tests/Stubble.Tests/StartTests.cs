@@ -134,6 +134,23 @@ namespace Stubble.Tests
                 .Select(kind => RendererFactory.Create(kind, PlayerWindow.Input, new GenericLog(_ => { }, _ => { }, _ => { })).GetType()).ToArray());
             Assert.Equal(new[] { typeof(VeldridRenderer), typeof(StubbleRenderer) }, renderers);
 
+            // A second Initialize keeps the device, and a shutdown before any frame leaves the GUI
+            // of the window's own renderer alone.
+            var kept = PlayerWindow.Run(() =>
+            {
+                var context = Syvidor.Daltavia.Stubble.Platform.WindowsAPI.wglGetCurrentContext();
+                var veldrid = new VeldridRenderer(PlayerWindow.Input, new GenericLog(_ => { }, _ => { }, _ => { }));
+                veldrid.Initialize(PlayerWindow.Width, PlayerWindow.Height);
+                var device = veldrid.Device;
+                veldrid.Initialize(PlayerWindow.Width, PlayerWindow.Height);
+                bool same = device == veldrid.Device;
+                veldrid.Shutdown();
+                Syvidor.Daltavia.Stubble.Platform.WindowsAPI.wglMakeCurrent(PlayerWindow.Form.Handle, context);
+                return Tuple.Create(same, ImGuiNET.ImGui.GetCurrentContext() != IntPtr.Zero);
+            });
+            Assert.True(kept.Item1);
+            Assert.True(kept.Item2);
+
             string dir = Folder("renderers");
             File.WriteAllText(Path.Combine(dir, "stubble_dump.lua"),
                 "stubble = { load_resource_and_render_loader = function() return false end }\n" +

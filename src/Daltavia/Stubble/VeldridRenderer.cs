@@ -41,6 +41,10 @@ namespace Syvidor.Daltavia.Stubble
 
         public void Initialize(Int32 width, Int32 height)
         {
+            // Repeated calls do nothing while a device exists.
+            if (_graphicsDevice != null)
+                return;
+
             EnsureRenderDeviceIsValid();
             // The sync callback ignores its argument, so a vertical sync setting from Veldrid has
             // no effect here.
@@ -64,7 +68,10 @@ namespace Syvidor.Daltavia.Stubble
         /// </summary>
         public void Shutdown()
         {
-            ImGui.Shutdown();
+            // The GUI was set up on the device's work queue by a frame, and is released there.
+            if (_imguiInitialized)
+                Invoke(ImGui.Shutdown);
+            _imguiInitialized = false;
             _commandList?.Dispose();
             _commandList = null;
             _graphicsDevice?.Dispose();
@@ -72,6 +79,7 @@ namespace Syvidor.Daltavia.Stubble
             _renderDevice?.Dispose();
             _renderDevice = null;
             _glProcLoader?.Dispose();
+            GL.DebugOutputSent -= GL_DebugOutputSent;
         }
 
         public void Invoke(Action action) => _graphicsDevice.ProcessCustomWorkItem(action);

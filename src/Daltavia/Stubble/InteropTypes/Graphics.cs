@@ -165,8 +165,8 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 
 		/// <summary>
 		/// makeShader throws on a compile error, so the zero checks only catch a shader that could
-		/// not be created. A link failure deletes all three objects and throws with the program
-		/// log.
+		/// not be created. A link failure deletes all three objects, zeroes their handles and throws
+		/// with the program log.
 		/// </summary>
 		void makeProgram(string vshsrc, string fshsrc)
 		{
@@ -193,6 +193,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 				GL.DeleteProgram(prg);
 				GL.DeleteShader(vsh);
 				GL.DeleteShader(fsh);
+				prg = vsh = fsh = 0;
 				throw new InvalidOperationException("error while linking program:\n" + log);
 			}
 		}

@@ -12,7 +12,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
     {
         public Mesh () {}
         /// <summary>
-        /// These hold the last buffers render bound and are shared by all meshes, so a draw skips
+        /// These hold the last buffers that render or make bound and are shared by all meshes, so a draw skips
         /// rebinding when the buffer matches.
         /// </summary>
         private static uint LastVertexBuffer;
@@ -199,6 +199,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 
             mesh._vertexBuffer = OpenGL.GL.GenerateBuffer();
             OpenGL.GL.BindBuffer(OpenGL.VertexBufferObject.ArrayBuffer, mesh._vertexBuffer);
+            Mesh.LastVertexBuffer = mesh._vertexBuffer;
             OpenGL.GL.BufferDataf(OpenGL.VertexBufferObject.ArrayBuffer,
                           (pos.Length + txc.Length + nrm.Length) * 4,
                           null,
@@ -237,6 +238,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 
             mesh._indexBuffer = OpenGL.GL.GenerateBuffer();
             OpenGL.GL.BindBuffer(OpenGL.VertexBufferObject.ElementArrayBuffer, mesh._indexBuffer);
+            Mesh.LastIndexBuffer = mesh._indexBuffer;
             OpenGL.GL.BufferDatai(OpenGL.VertexBufferObject.ElementArrayBuffer,
                           idx.Length * 4,
                           idx,
@@ -518,7 +520,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
                         if (j >= 0)
                             vix = (uint)((j-1)*posdim);
                         else
-                            vix = (uint)((temp_posi.Count/posdim+j)*posdim);
+                            vix = (uint)(((poskeys == 0 ? temp_posi.Count : pos[0].Count)/posdim+j)*posdim);
                         
                         // posi is the final vertexbuffer
                         if (poskeys == 0)
@@ -549,7 +551,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
                         if (j >= 0)
                             vix = (uint)((j-1)*posdim);
                         else
-                            vix = (uint)((temp_nrmi.Count/posdim+j)*posdim);
+                            vix = (uint)(((poskeys == 0 ? temp_nrmi.Count : nrm[0].Count)/posdim+j)*posdim);
                         
                         if (poskeys == 0)
                         {
@@ -867,8 +869,8 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
                     DemoPlayer.Instance.Log.Error(string.Format("Detected leaks while collecting instance of type {0}:", GetType()));
                 }
                 OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Framebuffer, this.frameBuffer);
-                OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Buffer, this._colorBuffer);
-                OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Buffer, this._depthBuffer);
+                OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Renderbuffer, this._colorBuffer);
+                OpenGL.GL.ReportAsLeakIfAvailable(OpenGL.ObjectType.Renderbuffer, this._depthBuffer);
             }
         }
 

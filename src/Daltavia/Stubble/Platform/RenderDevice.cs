@@ -189,13 +189,16 @@ namespace Syvidor.Daltavia.Stubble.Platform
             WindowsAPI.SetPixelFormat(dc, pixelFormat, ref pixelFormatDescriptor);
             var glCtxt = WindowsAPI.wglCreateContext(dc);
             // Setting the format and creating the context is retried once, and a second failure
-            // throws.
+            // releases the DC and throws.
             if (glCtxt == IntPtr.Zero)
             {
                 WindowsAPI.SetPixelFormat(dc, pixelFormat, ref pixelFormatDescriptor);
                 glCtxt = WindowsAPI.wglCreateContext(dc);
                 if (glCtxt == IntPtr.Zero)
+                {
+                    WindowsAPI.ReleaseDC(windowHandle, dc);
                     throw new Exception("Could not create OpenGL rendering context.");
+                }
             }
             return (dc, glCtxt);
         }
