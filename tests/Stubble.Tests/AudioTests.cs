@@ -113,6 +113,15 @@ namespace Stubble.Tests
                 Assert.False(audio.HasReachedEndOfStream);
                 audio.StreamPositionInSeconds = 5;
                 Assert.True(audio.HasReachedEndOfStream);
+
+                // A position set while no stream is loaded is where the next stream plays from.
+                audio.UnloadStream();
+                audio.StreamPositionInSeconds = 1.25;
+                audio.LoadStream(Wave("two.wav", 2));
+                Assert.False(audio.HasReachedEndOfStream);
+                audio.Play();
+                Thread.Sleep(100);
+                Assert.InRange(audio.StreamPositionInSeconds, 1.3, 1.5);
             }
             finally
             {

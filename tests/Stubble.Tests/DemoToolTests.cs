@@ -33,6 +33,8 @@ namespace Stubble.Tests
         {
             public Pins inputs = new Pins { { "step", 1 } };
             public Pins outputs = new Pins { { "count", 0 } };
+            // Read-only, so the player hands it nothing.
+            public object Total => outputs.Get<int>("count");
             public int Initialized;
             public void Initialize() => Initialized++;
             public void Execute(double time) => outputs.Set("count", outputs.Get<int>("count") + inputs.Get<int>("step"));

@@ -28,6 +28,10 @@ namespace Stubble.Tests
             Assert.Equal(4, error.GeneratedScriptLocation.FromLine);
             Assert.StartsWith("scenes/intro.lua(2", error.Message);
             Assert.Contains(log, line => line.StartsWith(error.Message));
+
+            // A location that names only its line marks that line from its start.
+            var context = new ExecutionContext(new SourceLocation("stubble_dump1", 4), error.Chunk, null);
+            Assert.Equal("error('boom')" + System.Environment.NewLine + "^^", context.MarkedSource);
         }
 
         [Fact]

@@ -69,8 +69,8 @@ namespace Syvidor.Daltavia.Stubble
                     var w = next();
                     var h = next();
                     int c, d;
-                    if (int.TryParse(w, out c) && int.TryParse(h, out d))
-                        result.CustomRenderSize = new Size(c, d);
+                    // A later -dim replaces an earlier size, even with values that do not parse.
+                    result.CustomRenderSize = int.TryParse(w, out c) && int.TryParse(h, out d) ? new Size(c, d) : (Size?)null;
 
                     // A parsed but out-of-range size stays on the result even though parsing
                     // fails.

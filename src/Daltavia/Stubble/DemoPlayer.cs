@@ -170,7 +170,10 @@ namespace Syvidor.Daltavia.Stubble
         public bool InitializeVideoEncoding(VideoEncoderSettings settings)
         {
             _encoder = new VideoEncoder();
-            return _encoder.Initialize(settings);
+            // An encoder that failed to start has released itself and is dropped.
+            if (!_encoder.Initialize(settings))
+                _encoder = null;
+            return _encoder != null;
         }
 
         public void Shutdown()

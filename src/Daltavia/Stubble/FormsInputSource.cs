@@ -52,12 +52,12 @@ namespace Syvidor.Daltavia.Stubble
             MouseLocation = e.Location;
         }
         /// <summary>
-        /// Click and double-click overwrite the whole set with the one button reported. MouseDown
-        /// and MouseUp add and remove single bits.
+        /// Click and double-click add the one button reported, as MouseDown does; MouseUp removes
+        /// it.
         /// </summary>
         private void FocusedControl_MouseButtonChanged(object sender, MouseEventArgs e)
         {
-            MouseButtons = e.Button;
+            MouseButtons |= e.Button;
         }
         private void FocusedControl_MouseUp(object sender, MouseEventArgs e)
         {

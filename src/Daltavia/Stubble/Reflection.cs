@@ -24,9 +24,9 @@ namespace Syvidor.Daltavia.Stubble
         public static TObject GetAnyFieldOrDefault<TObject>(this object target, string name) where TObject : class => target.GetType().GetField(name, AllInstanceMembers)?.GetValue(target) as TObject;
 
         /// <summary>
-        /// Writes the value into every instance field and property, public or not, whose type can
-        /// hold the value's runtime type. A field of type object matches too. TType plays no part
-        /// in the match, and value must not be null.
+        /// Writes the value into every instance field and settable, non-indexed property, public or
+        /// not, whose type can hold the value's runtime type. A field of type object matches too.
+        /// TType plays no part in the match, and value must not be null.
         /// </summary>
         public static void SetAnyFieldOrProperty<TType>(this object target, TType value)
         {
@@ -35,7 +35,7 @@ namespace Syvidor.Daltavia.Stubble
             var bindingFlags = AllInstanceMembers;
 
             type.GetFields(bindingFlags).Where((f) => f.FieldType.IsAssignableFrom(valueType)).ToList().ForEach((fieldInfo) => fieldInfo.SetValue(target, value));
-            type.GetProperties(bindingFlags).Where((p) => p.PropertyType.IsAssignableFrom(valueType)).ToList().ForEach((propertyInfo) => propertyInfo.SetValue(target, value));
+            type.GetProperties(bindingFlags).Where((p) => p.CanWrite && p.GetIndexParameters().Length == 0 && p.PropertyType.IsAssignableFrom(valueType)).ToList().ForEach((propertyInfo) => propertyInfo.SetValue(target, value));
         }
 
         public static InstanceCreation<TReturnType> CreateInstanceOf<TReturnType>() => new InstanceCreation<TReturnType>();

@@ -18,7 +18,7 @@ namespace Syvidor.Daltavia.Stubble.Runtime
         /// </summary>
         public static bool IsCursorShown
         {
-            get { return Cursor.Current != null; }
+            get { return _cursorDisplayCounter >= 0; }
             set
             {
                 if (value)
@@ -47,8 +47,8 @@ namespace Syvidor.Daltavia.Stubble.Runtime
         #region Constructors and Destructors
 
         /// <summary>
-        /// Seeds the mirror from the current cursor state. Show or Hide calls made outside this
-        /// class are not tracked.
+        /// Seeds the mirror as shown, the count Windows starts a process with. Show or Hide calls
+        /// made outside this class are not tracked.
         /// </summary>
         static Util()
         {

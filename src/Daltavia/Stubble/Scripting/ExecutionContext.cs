@@ -54,7 +54,7 @@ namespace Syvidor.Daltavia.Stubble.Scripting
             // The marker goes under the last highlighted line, repeating its tabs before FromChar
             // and filling the rest with spaces. FromChar 5 after two tabs gives two tabs and three
             // spaces.
-            var tabsCountBeforeMarker = GetNumberOfTabs(_code.Lines[Location.FromLine + linesToHighlight - 1].Substring(0, Location.FromChar));
+            var tabsCountBeforeMarker = GetNumberOfTabs(_code.Lines[Location.FromLine + linesToHighlight - 1].Substring(0, Math.Max(0, Location.FromChar)));
             if (Location.FromChar > 0)
             {
                 highlightedCode += new String('\t', tabsCountBeforeMarker);

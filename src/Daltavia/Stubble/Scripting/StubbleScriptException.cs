@@ -52,7 +52,9 @@ namespace Syvidor.Daltavia.Stubble.Scripting {
 
 			// Update source locations to relative location of script
 			OriginalExceptionLocation.FromLine -= idx;
-			OriginalExceptionLocation.ToLine -= idx;
+			// A range on one line leaves the end line undefined (-1), and it stays so.
+			if (OriginalExceptionLocation.ToLine >= 0)
+				OriginalExceptionLocation.ToLine -= idx;
 
 
 			if (Chunk != null) {

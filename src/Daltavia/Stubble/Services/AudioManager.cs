@@ -238,11 +238,15 @@ namespace Syvidor.Daltavia.Stubble.Services
 			// is made.
 			_originalSampleRate = SampleRate;
 
+			// The length must be known before a stored position can be applied.
+			UpdateStreamLength();
+
 			// Restore the position if we have a stored one, otherwise restart from the beginning next time
 			if (_streamPositionCache == 0) {
 				_restart = true;
 			} else {
 				StreamPositionInSeconds = _streamPositionCache;
+				_restart = false;
 			}
 
 			// The delegate is kept in a field so the garbage collector cannot collect it while
@@ -251,13 +255,15 @@ namespace Syvidor.Daltavia.Stubble.Services
 			// The sync is set on the source stream, so it fires when decoding reaches the end of
 			// the file and not on the tempo channel.
 			Bass.BASS_ChannelSetSync(_streamHandle, BASSSync.BASS_SYNC_END, 0, _endOfStreamSyncProc, IntPtr.Zero);
-			UpdateStreamLength();
 
 			return IsStreamValid;
 		}
 
 		public void UnloadStream()
 		{
+			// Only unloading a stream resets the position; one set while no stream is loaded is
+			// kept for the next.
+			bool resetPosition = IsStreamValid;
 			if (IsStreamValid) {
 				Stop();
 			}
@@ -269,7 +275,9 @@ namespace Syvidor.Daltavia.Stubble.Services
 			}
 
 			HasReachedEndOfStream = false;
-			StreamPositionInSeconds = 0;
+			if (resetPosition) {
+				StreamPositionInSeconds = 0;
+			}
 			StreamLength = 0;
 		}
 
@@ -390,7 +398,7 @@ namespace Syvidor.Daltavia.Stubble.Services
 
 		private void UnloadBassFx()
 		{
-			if (_bassFxHandle == 0) {
+			if (!IsInitialized) {
 				return;
 			}
 			if (!BassFx.FreeMe()) {
