@@ -735,7 +735,7 @@ namespace Syvidor.Demo
 					animator.Trigger(20,0,0,0,0,1);
 				}
 				
-				lastLean = 1;
+				lastLean = inputs.Get<int>("earblean");
 			}
 			else if(inputs.Get<int>("earblean") == 0 && inputs.Get<int>("earblean") != lastLean)
 			{
@@ -764,6 +764,7 @@ namespace Syvidor.Demo
 			{
 				pukeBoy.children["geo_earboy_body"].children["geo_earboy_head"].rot.x = 0;
 				pukeParticles.Stop();
+				pukeParticleSource.enabled = false;
 			}
 			
             pukeParticles.Update((float)deltaSeconds);

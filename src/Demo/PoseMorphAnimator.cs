@@ -22,6 +22,9 @@ namespace Syvidor.Demo {
 			this.sfl = false;
 		}
 		public override void Update(double dt) {
+			// A switch that last frame's Apply calls started is no longer pending.
+			if (this.tp == this.rp)
+				this.sfl = false;
 			// pr eases toward 1. With s 0.5, it goes 0, 0.5, 0.75.
 			this.pr = this.pr * this.s + (1f - this.s);
 		}

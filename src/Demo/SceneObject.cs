@@ -117,8 +117,8 @@ namespace Syvidor.Demo
 				SetViewMatrix(v.inverse());
 
 				// Each face viewport grows by offset pixels on every side so neighbouring faces
-				// overlap. This first one starts at x 0 because it sits on the left edge.
-				OpenGL.GL.Viewport(0, singleHeight - offset, singleWidth + offset * 2, singleHeight + offset * 2);
+				// overlap. On the target's edge the grown part lies outside and is clipped.
+				OpenGL.GL.Viewport(-offset, singleHeight - offset, singleWidth + offset * 2, singleHeight + offset * 2);
 				Render();
 
 
@@ -156,8 +156,8 @@ namespace Syvidor.Demo
 								0, 0, 0, 1);
 				SetViewMatrix(v.inverse());
 
-				// This face sits on the bottom edge, so it starts at y 0 and grows only upward.
-				OpenGL.GL.Viewport(singleWidth - offset, 0, singleWidth + offset * 2, singleHeight + offset);
+				// This face sits on the bottom edge; its grown part below y 0 is clipped.
+				OpenGL.GL.Viewport(singleWidth - offset, -offset, singleWidth + offset * 2, singleHeight + offset * 2);
 				Render();
 
 				v = mat4.load(1, 0, 0, positionNode.mmatrix.x.w,

@@ -605,7 +605,7 @@ namespace Syvidor.Demo
 			curCharNode.pos.z = inputs.Get<float>("curcharoffset");
 
 			float curArmRot = inputs.Get<float>("curchararms"),
-					character1ArmRot = curChar != 2 ? curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].rot.z : curCharNode.children["kevinScaler"].children["arm_L"].rot.z;
+					character1ArmRot = curChar != 2 ? curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].rot.z : curCharNode.children["kevinScaler"].children["arm_L"].rot.x;
 			// This is a damped follow. With a target of 1 from rest, armsDelta is 1.1 and
 			// curArmRotDelta becomes 0.25 * 1.1 = 0.275 on the first frame. curArmRotDelta is a
 			// field, so it carries over when curChar changes.

@@ -86,8 +86,8 @@ namespace Syvidor.Demo
         }
 
         /// <summary>
-        /// Drives the figure's morphs. armSwing goes to body, coat and handsfeet; vowel goes to
-        /// head, moustache, mouth, teeth and tongue. Both values pass through unclamped, and
+        /// Drives the figure's morphs. armSwing goes to body, coat, handsfeet and pantsboots; vowel
+        /// goes to head, moustache, mouth, teeth and tongue. Both values pass through unclamped, and
         /// Execute's easing can hand in values past the target.
         /// </summary>
         void AnimateKaiser(float armSwing, float vowel)
@@ -102,6 +102,9 @@ namespace Syvidor.Demo
             onode.morphProgress = armSwing;
 
             onode = kaiser.children["geo_kaiser_handsfeet"] as ObjectNode;
+            onode.morphProgress = armSwing;
+
+            onode = kaiser.children["geo_kaiser_pantsboots"] as ObjectNode;
             onode.morphProgress = armSwing;
 
             onode = kaiser.children["geo_kaiser_head"] as ObjectNode;

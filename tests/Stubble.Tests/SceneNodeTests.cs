@@ -96,6 +96,16 @@ namespace Stubble.Tests
             var seen = RunNode("Tower", "node:set_input('cam', 3) node:set_input('arms', 1)",
                 "node:set_input('cam', 40) node:set_input('fbokaiser1', Framebuffer.make(8, 8))");
             Assert.All(seen, pixel => Assert.Equal(ObjectColour, pixel));
+
+            // Every piece with the arm swing keys follows the arms.
+            var swing = PlayerWindow.Run(() =>
+            {
+                var tower = ((CSharpNodeWrapper)PlayerWindow.Scripts.RunCode("return node").UserData.Object).Target;
+                var kaiser = (SceneNode)tower.GetType().GetField("kaiser", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tower);
+                return new[] { "geo_kaiser_coat", "geo_kaiser_pantsboots" }.Select(name => ((ObjectNode)kaiser.children[name]).morphProgress).ToArray();
+            });
+            Assert.NotEqual(0f, swing[0]);
+            Assert.Equal(swing[0], swing[1]);
         }
 
         [WindowFact]

@@ -65,11 +65,13 @@ namespace Stubble.Tests
             node.pmatrices = new System.Collections.Generic.Dictionary<string, mat4> { ["sit"] = mat4.identity(), ["stand"] = mat4.translate(0, 10, 0) };
             morph.SetPose("stand", 0.5f);
             morph.Apply(node);
-            // The nodes ask for their pose every frame; asking for the current one settles it.
-            morph.SetPose("stand", 0.5f);
+            // A pose asked for once blends on over the next frames.
             morph.Update(0);
             morph.Apply(node);
             Assert.Equal(5f, node.amatrix.y.w, 4);
+            morph.Update(0);
+            morph.Apply(node);
+            Assert.Equal(7.5f, node.amatrix.y.w, 4);
 
             var delayed = new DelayedApplyAnimator(0.5f, 0.2f, 0);
             delayed.Trigger(0, 4, 0, 0, 0, 0);
