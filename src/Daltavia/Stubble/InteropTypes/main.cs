@@ -12,8 +12,8 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
     {
         public Mesh () {}
         /// <summary>
-        /// These hold the last buffers that render or make bound and are shared by all meshes, so a draw skips
-        /// rebinding when the buffer matches.
+        /// These hold the last buffers that render or make bound and are shared by all meshes, so a
+        /// draw skips rebinding when the buffer matches.
         /// </summary>
         private static uint LastVertexBuffer;
         private static uint LastIndexBuffer;
