@@ -53,6 +53,7 @@ namespace Syvidor.Demo
 
         private const string MutedKey = "PlayerUI_Muted";
         private const string UnmutedVolumeKey = "PlayerUI_Volume";
+        private const string SubtitleIndexKey = "PlayerUI_SubtitleIndex";
 
         /// <summary>
         /// Used with using, so every PushFont is matched by a PopFont even when drawing throws.
@@ -150,8 +151,11 @@ namespace Syvidor.Demo
 
         public void Initialize()
         {
-            // LoadSubtitles also sets _subIdx and _currentSubs when it runs.
+            // LoadSubtitles sets _subIdx when it runs; a later instance takes the choice kept in
+            // the session.
             _allSubs = session.GetOrCreate("subs", LoadSubtitles);
+            _subIdx = session.GetOrCreate(SubtitleIndexKey, () => _subIdx);
+            _currentSubs = _allSubs?.ElementAtOrDefault(_subIdx);
             // Fonts are added outside the frame because the ImGui font atlas cannot change while a
             // frame is being built.
             Player.RequestPreFrameExecution(LoadFonts);
@@ -498,6 +502,7 @@ namespace Syvidor.Demo
         
         private void UpdateSubtitles()
         {
+            session.Set(SubtitleIndexKey, _subIdx);
             // Index 0 turns subtitles off, so the first choice acts as the off entry.
             if (_subIdx <= 0)
             {

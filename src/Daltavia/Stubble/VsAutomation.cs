@@ -108,8 +108,6 @@ namespace Syvidor.Daltavia.Stubble
                         retryOnlyOnExceptionTypes: new[] { typeof(COMException) }
                     );
                 });
-                if (!isNewInstance)
-                    return;
 
                 ReleaseComObject(dte);
             }

@@ -86,8 +86,7 @@ namespace Syvidor.Daltavia.Stubble.Runtime
         {
             try
             {
-                TimeoutEnabledWebClient webClient = new TimeoutEnabledWebClient { Timeout = TimeSpan.FromSeconds(DefaultTimeoutInSeconds) };
-
+                using (TimeoutEnabledWebClient webClient = new TimeoutEnabledWebClient { Timeout = TimeSpan.FromSeconds(DefaultTimeoutInSeconds) })
                 using (var stream = PouetApi.GenerateStreamFromString(webClient.DownloadString(address)))
                 {
                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(TResult));

@@ -182,7 +182,9 @@ namespace Syvidor.Daltavia.Stubble.Services
 			// only while this scope sets it as the current directory.
 			using (var scope = new CurrentDirectoryScope(NativeLibraryDir)) {
 				DumpNativeDlls();
-				InitializeBass();
+				if (!InitializeBass()) {
+					return;
+				}
 				LoadBassFx();
 			}
 
@@ -370,13 +372,15 @@ namespace Syvidor.Daltavia.Stubble.Services
 			}
 		}
 
-		private void InitializeBass()
+		private bool InitializeBass()
 		{
 			// The native library is loaded from the dump folder first. If that fails, BASS_Init is
-			// not attempted.
+			// not attempted, and the manager stays uninitialized.
 			if (!Bass.LoadMe(NativeLibraryDir) || !Bass.BASS_Init(DefaultDevice, DefaultFrequency, BASSInit.BASS_DEVICE_DEFAULT, _windowHandle)) {
 				Error("Could not init BASS: {0}", Bass.BASS_ErrorGetCode());
+				return false;
 			}
+			return true;
 		}
 
 		private void FreeBass()
