@@ -17,7 +17,7 @@ namespace Syvidor.Daltavia.Stubble.Scripting {
 		Closure _runFrameClosure;
 		Closure _initializeScopeClosure;
 		int _generatedCodeIteration;
-		string _exectionScope;
+		string _executionScope;
 		string _latestCode;
 		IStubbleDebugger _debugger;
 
@@ -25,9 +25,9 @@ namespace Syvidor.Daltavia.Stubble.Scripting {
 
 
 		public string ExecutionScope {
-			get { return _exectionScope; }
+			get { return _executionScope; }
 			set {
-				_exectionScope = value;
+				_executionScope = value;
 				
 				// The stored name is kept even when no global table matches it. initialize_scope
 				// runs only when the resolved table differs by reference from the current one.
@@ -69,7 +69,7 @@ namespace Syvidor.Daltavia.Stubble.Scripting {
 		public ScriptManager(ILog log) {
 			_log = log;
 
-			_script = (new StubbleScript(log));
+			_script = new StubbleScript(log);
 
 			_repl = new MoonSharp.Interpreter.REPL.ReplInterpreter(this._script);
 			_repl.HandleClassicExprsSyntax = true;
