@@ -16,7 +16,7 @@ namespace Syvidor.Daltavia.Stubble
         /// Listed newest first; the static constructor keeps the first version whose ProgID is
         /// registered.
         /// </summary>
-        private static readonly Dictionary<int, string> VsMonikerToDisplayName =
+        private static readonly Dictionary<int, string> VsVersionToDisplayName =
             new Dictionary<int, string>
             {
                 { 16, "Visual Studio 2019" },
@@ -38,7 +38,7 @@ namespace Syvidor.Daltavia.Stubble
             // The first ProgID that resolves wins, e.g. VisualStudio.DTE.16.0 when 2019 is
             // registered. If none resolves, NewestVsDisplayName stays null and IsVsInstalled is
             // false.
-            foreach (var kvp in VsMonikerToDisplayName)
+            foreach (var kvp in VsVersionToDisplayName)
             {
                 var vsType = Type.GetTypeFromProgID($@"VisualStudio.DTE.{kvp.Key}.0");
                 if (vsType != null)
@@ -76,7 +76,7 @@ namespace Syvidor.Daltavia.Stubble
                                 dte.SuppressUI = true;
                                 try
                                 {
-                                    if (HasOpenedMta(dte, solutionPath))
+                                    if (HasOpenedInSta(dte, solutionPath))
                                     {
                                         // Already opened by the same instance
                                         dte.MainWindow.Activate();
@@ -287,11 +287,11 @@ namespace Syvidor.Daltavia.Stubble
         /// <summary>
         /// Each check runs on its own STA thread and blocks the caller until it ends.
         /// </summary>
-        private static Boolean HasOpened(DTE dte, String solutionPath) => RunInStaThread(() => HasOpenedMta(dte, solutionPath));
+        private static Boolean HasOpened(DTE dte, String solutionPath) => RunInStaThread(() => HasOpenedInSta(dte, solutionPath));
 
         // WARNING: This method should only ever be called within a single-threaded apartment ("STA").
         // See https://msdn.microsoft.com/en-us/library/windows/desktop/ms693344.aspx for more information on calling COM components in a multi-threaded apartment ("MTA").
-        private static Boolean HasOpenedMta(DTE dte, String solutionPath)
+        private static Boolean HasOpenedInSta(DTE dte, String solutionPath)
         {
             var res = false;
 
@@ -422,13 +422,13 @@ namespace Syvidor.Daltavia.Stubble
             var vsPattern = @"!VisualStudio.DTE\.\d+\.\d+\:" + processId + "$";
 
             Object dte = null;
-            System.Runtime.InteropServices.ComTypes.IBindCtx moniker = null;
+            System.Runtime.InteropServices.ComTypes.IBindCtx bindContext = null;
             System.Runtime.InteropServices.ComTypes.IRunningObjectTable runningObjects = null;
             System.Runtime.InteropServices.ComTypes.IEnumMoniker monikers = null;
             try
             {
-                Marshal.ThrowExceptionForHR(CreateBindCtx(0, out moniker));
-                moniker.GetRunningObjectTable(out runningObjects);
+                Marshal.ThrowExceptionForHR(CreateBindCtx(0, out bindContext));
+                bindContext.GetRunningObjectTable(out runningObjects);
                 runningObjects.EnumRunning(out monikers);
 
                 var thismoniker = new System.Runtime.InteropServices.ComTypes.IMoniker[1];
@@ -443,7 +443,7 @@ namespace Syvidor.Daltavia.Stubble
                     {
                         // A moniker whose name cannot be read throws UnauthorizedAccessException
                         // and is skipped.
-                        currentMoniker?.GetDisplayName(moniker, null, out displayName);
+                        currentMoniker?.GetDisplayName(bindContext, null, out displayName);
                     }
                     catch (UnauthorizedAccessException)
                     {
@@ -466,8 +466,8 @@ namespace Syvidor.Daltavia.Stubble
                     Marshal.ReleaseComObject(monikers);
                 if (runningObjects != null)
                     Marshal.ReleaseComObject(runningObjects);
-                if (moniker != null)
-                    Marshal.ReleaseComObject(moniker);
+                if (bindContext != null)
+                    Marshal.ReleaseComObject(bindContext);
             }
             return (DTE)dte;
         }
