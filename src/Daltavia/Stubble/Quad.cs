@@ -38,20 +38,16 @@ namespace Syvidor.Daltavia.Stubble
                 if (shader == null)
                     return;
 
-                if(shader != null)
-                    PrepareShaderUsage(time);
+                PrepareShaderUsage(time);
 
-                // With z = -1 and vRight = 1, the corners are (-1,1), (-1,-1), (1,-1), (1,1): the
-                // whole -1..1 square, wound counter-clockwise.
-                var z = -1.0f;
-                var vRight = 1.0f;
-
+                // The corners are (-1,1), (-1,-1), (1,-1), (1,1): the whole -1..1 square, wound
+                // counter-clockwise.
                 GL.Begin(BeginMode.Quads);
                 {
-                  GL.Vertex2f(z, vRight);
-                  GL.Vertex2f(-vRight, z);
-                  GL.Vertex2f(-z, -vRight);
-                  GL.Vertex2f(vRight, -z);
+                  GL.Vertex2f(-1.0f, 1.0f);
+                  GL.Vertex2f(-1.0f, -1.0f);
+                  GL.Vertex2f(1.0f, -1.0f);
+                  GL.Vertex2f(1.0f, 1.0f);
                 }
                 GL.End(); 
             }

@@ -25,7 +25,7 @@ namespace Syvidor.Daltavia.Stubble
             _windowHandle = inputSource.WindowHandle;
             _log = log;
             // -1 when there is no choice or no VSync value.
-            _wglSwapIntervalOption = (int?) choice?.VSync ?? -1;
+            _wglSwapIntervalOption = choice?.VSync ?? -1;
 
             GL.DebugOutputSent += GL_DebugOutputSent;
         }

@@ -264,7 +264,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
             Mesh ret = null;
             try
             {
-                MemoryStream ms = new MemoryStream(((Stream)DemoPlayer.Instance.GetStream(filepath)).ReadAllBytesAndDispose(), false);
+                MemoryStream ms = new MemoryStream(DemoPlayer.Instance.GetStream(filepath).ReadAllBytesAndDispose(), false);
                 byte[] header = new byte[16];
                 // A file shorter than 16 bytes fills only part of the header, so it fails the
                 // comparison and goes to the text parser.

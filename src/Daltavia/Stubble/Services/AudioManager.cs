@@ -214,7 +214,7 @@ namespace Syvidor.Daltavia.Stubble.Services
 			_streamGcHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
 
 			// BASS_MP3_SETPOS is set only for .mp3 files, to allow exact seeking in them.
-			var bassFlags = (BASSFlag)(IsMp3File(filepath) ? BASSFlag.BASS_MP3_SETPOS : 0);
+			var bassFlags = IsMp3File(filepath) ? BASSFlag.BASS_MP3_SETPOS : BASSFlag.BASS_DEFAULT;
 			// The source is created decode-only because the tempo channel pulls its data from it.
 			bassFlags |= BASSFlag.BASS_STREAM_DECODE;
 			_streamHandle = Bass.BASS_StreamCreateFile(_streamGcHandle.AddrOfPinnedObject(), 0, data.Length, bassFlags);
