@@ -68,9 +68,9 @@ namespace Syvidor.Daltavia.Stubble
                     // null, which makes TryParse fail.
                     var w = next();
                     var h = next();
-                    int c, d;
+                    int width, height;
                     // A later -dim replaces an earlier size, even with values that do not parse.
-                    result.CustomRenderSize = int.TryParse(w, out c) && int.TryParse(h, out d) ? new Size(c, d) : (Size?)null;
+                    result.CustomRenderSize = int.TryParse(w, out width) && int.TryParse(h, out height) ? new Size(width, height) : (Size?)null;
 
                     // A parsed but out-of-range size stays on the result even though parsing
                     // fails.
