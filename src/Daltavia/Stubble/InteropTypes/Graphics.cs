@@ -524,9 +524,7 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
 
 		uint makeTexture(int ww, int hh, IntPtr img)
 		{
-			var fmt = PixelInternalFormat.Rgba;
-
-			return makeTextureFormat(ww, hh, img, fmt);
+			return makeTextureFormat(ww, hh, img, PixelInternalFormat.Rgba);
 		}
 
 		static Texture makeFormatFromFile(Stream stream, PixelInternalFormat fmt)
@@ -537,11 +535,10 @@ namespace Syvidor.Daltavia.Stubble.InteropTypes
                 using (Bitmap bmp = new Bitmap(stream))
                 {
                     var rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-                    var bd = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                    IntPtr tscn = bd.Scan0;
+                    var bitmapData = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     // TexImage2D copies the pixel data during the call, so the bitmap can be
                     // disposed once this returns.
-                    ret.tex = ret.makeTextureFormat(bmp.Width, bmp.Height, tscn, fmt);
+                    ret.tex = ret.makeTextureFormat(bmp.Width, bmp.Height, bitmapData.Scan0, fmt);
                     ret.width = bmp.Width;
                     ret.height = bmp.Height;
                 }
