@@ -20,13 +20,13 @@ namespace Syvidor.Demo {
 		public override void Update(double dt) {
 			// Gravity reduces vertical speed before position is integrated. With grv 10 and dt
 			// 0.1, dpy drops by 1 each step.
-			this.dpy -= (float)(dt * (double)this.grv);
-			this.cpx += (float)((double)this.dpx * dt);
-			this.cpy += (float)((double)this.dpy * dt);
-			this.cpz += (float)((double)this.dpz * dt);
-			this.crx += (float)((double)this.drx * dt);
-			this.cry += (float)((double)this.dry * dt);
-			this.crz += (float)((double)this.drz * dt);
+			this.dpy -= (float)(dt * this.grv);
+			this.cpx += (float)(this.dpx * dt);
+			this.cpy += (float)(this.dpy * dt);
+			this.cpz += (float)(this.dpz * dt);
+			this.crx += (float)(this.drx * dt);
+			this.cry += (float)(this.dry * dt);
+			this.crz += (float)(this.drz * dt);
 		}
 		/// <summary>
 		/// Offsets are added to the node's transform. csc multiplies scale, so 1 leaves it

@@ -36,7 +36,7 @@ namespace Syvidor.Demo {
 					this.pr = 0f;
 					this.tp = this.rp;
 					this.s = this.rs;
-					target.pmatrix_prev = new mat4?(target.amatrix);
+					target.pmatrix_prev = target.amatrix;
 				}
 				if (target.pmatrices.ContainsKey(this.tp) && target.pmatrix_prev != null) {
 					target.amatrix = mat4.interpolateSrt((mat4)target.pmatrix_prev, target.pmatrices[this.tp], this.pr);

@@ -43,44 +43,44 @@ namespace Syvidor.Demo {
 				if (this.dsc != 0f) {
 					// Scale jitter is centred on 1, so it multiplies around the unscaled size
 					// rather than around zero.
-					this.tsc = (float)(1.0 + (Math.Random() - 0.5) * (double)this.dsc);
+					this.tsc = (float)(1.0 + (Math.Random() - 0.5) * this.dsc);
 				}
 				// The next retarget comes after iat, varied by up to half of ir either way.
-				this.delay = (float)((double)this.iat + (Math.Random() - 0.5) * (double)this.ir);
+				this.delay = (float)(this.iat + (Math.Random() - 0.5) * this.ir);
 			}
-			float num = this.sc;
-			float num2 = 1f - num;
-			float num3 = this.s;
-			float num4 = 1f - num3;
+			float changeFactor = this.sc;
+			float changeInv = 1f - changeFactor;
+			float factor = this.s;
+			float inv = 1f - factor;
 			// The blend factors apply once per call and are not scaled by dt. With sc 0.9, ctpx 0
 			// and tpx 10, ctpx becomes 1 after one frame.
 			if (this.dpx != 0f) {
-				this.ctpx = this.ctpx * num + num2 * this.tpx;
-				this.cpx = this.cpx * num3 + num4 * this.ctpx;
+				this.ctpx = this.ctpx * changeFactor + changeInv * this.tpx;
+				this.cpx = this.cpx * factor + inv * this.ctpx;
 			}
 			if (this.dpy != 0f) {
-				this.ctpy = this.ctpy * num + num2 * this.tpy;
-				this.cpy = this.cpy * num3 + num4 * this.ctpy;
+				this.ctpy = this.ctpy * changeFactor + changeInv * this.tpy;
+				this.cpy = this.cpy * factor + inv * this.ctpy;
 			}
 			if (this.dpz != 0f) {
-				this.ctpz = this.ctpz * num + num2 * this.tpz;
-				this.cpz = this.cpz * num3 + num4 * this.ctpz;
+				this.ctpz = this.ctpz * changeFactor + changeInv * this.tpz;
+				this.cpz = this.cpz * factor + inv * this.ctpz;
 			}
 			if (this.drx != 0f) {
-				this.ctrx = this.ctrx * num + num2 * this.trx;
-				this.crx = this.crx * num3 + num4 * this.ctrx;
+				this.ctrx = this.ctrx * changeFactor + changeInv * this.trx;
+				this.crx = this.crx * factor + inv * this.ctrx;
 			}
 			if (this.dry != 0f) {
-				this.ctry = this.ctry * num + num2 * this.try_;
-				this.cry = this.cry * num3 + num4 * this.ctry;
+				this.ctry = this.ctry * changeFactor + changeInv * this.try_;
+				this.cry = this.cry * factor + inv * this.ctry;
 			}
 			if (this.drz != 0f) {
-				this.ctrz = this.ctrz * num + num2 * this.trz;
-				this.crz = this.crz * num3 + num4 * this.ctrz;
+				this.ctrz = this.ctrz * changeFactor + changeInv * this.trz;
+				this.crz = this.crz * factor + inv * this.ctrz;
 			}
 			if (this.dsc != 0f) {
-				this.ctsc = this.ctsc * num + num2 * this.tsc;
-				this.csc = this.csc * num3 + num4 * this.ctsc;
+				this.ctsc = this.ctsc * changeFactor + changeInv * this.tsc;
+				this.csc = this.csc * factor + inv * this.ctsc;
 			}
 		}
 	}

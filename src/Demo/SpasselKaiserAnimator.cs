@@ -16,7 +16,7 @@ namespace Syvidor.Demo {
 				// Only y rotation jitters. A new target replaces the old one when the delay runs
 				// out.
 				this.tr = (float)(Math.Random() - 0.5) * this.dr;
-				this.delay = (float)((double)this.iat + (Math.Random() - 0.5) * (double)this.ir);
+				this.delay = (float)(this.iat + (Math.Random() - 0.5) * this.ir);
 			}
 			this.cr = this.cr * this.s + (1f - this.s) * this.tr;
 		}
