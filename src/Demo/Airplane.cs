@@ -285,7 +285,7 @@ namespace Syvidor.Demo
 			// GetMesh needs Jco.Resources, which is set just above.
 			Jco.ReplaceAllMeshes(cloner,Jco.Resources.GetMesh("geo_earboy_qrcode_obj"),Jco.Resources.GetMesh("geo_earboy_qrcode_fixed_obj"));
 
-			((airplane.children["cockpit"].children["geo_airplane_int_cockpit_computer_monitordisplay"] as ObjectNode)).model.setParamIfExists(10,1);
+			((airplane.children["cockpit"].children["geo_airplane_int_cockpit_computer_monitordisplay"] as ObjectNode)).model.setParamIfExists(Model.Param.enable_image_overlay,1);
             (airplane.children["hydrant"] as ObjectNode).ambient=vec4.make(0.25f,0.25f,0.25f,1.0f);
 			Texture t=Jco.Resources.GetTexture("cubemap_sky");
 			t.setWrap(OpenGL.WrapMode.Clamp,OpenGL.WrapMode.Clamp);
@@ -715,7 +715,7 @@ namespace Syvidor.Demo
 			else
 			{
 				nosegirl.rot.y = 0;
-				airplane.children["interior"].children["geo_airplane_int_cockpitdoor"].rot.z = (float)0;
+				airplane.children["interior"].children["geo_airplane_int_cockpitdoor"].rot.z = 0;
 				cameras[camIndex].rot.y = 0;
 			}
 			

@@ -354,7 +354,7 @@ namespace Syvidor.Demo
 
 			thelight = (LightNode)root.FindChildByName ("light");
 
-			(partystuff.children ["bigscreen"].children ["bigscreenplane"] as ObjectNode).model.setParamIfExists (10, 2.0f);
+			(partystuff.children ["bigscreen"].children ["bigscreenplane"] as ObjectNode).model.setParamIfExists (Model.Param.enable_image_overlay, 2.0f);
 
 			// One FlameState per flame node, each updated only in switch cases 1 and 2.
 			foreach (var child in flamescloner.children) flameState.Add (new FlameState (rnd, child.Value));
