@@ -12,9 +12,9 @@ namespace Syvidor.Demo
 		/// </summary>
 		public override void RenderPreChildren() {
 			if (this.visible) {
-				model.setMatrix((uint)0, rendercontext.pmatrix);
-				model.setMatrix((uint)1, rendercontext.vmatrix);
-				model.setMatrix((uint)2, mmatrix);
+				model.setMatrix(0, rendercontext.pmatrix);
+				model.setMatrix(1, rendercontext.vmatrix);
+				model.setMatrix(2, mmatrix);
 
 				bool anyLightActive = false;
 
@@ -28,9 +28,9 @@ namespace Syvidor.Demo
 												 pos[13], light.color.y * this.color.y, light.color.y * this.specular.y, this.ambient.y,
 												 pos[14], light.color.z * this.color.z, light.color.z * this.specular.z, this.ambient.z,
 												 1, this.color.w, this.specular.w, this.ambient.w);
-						model.setMatrixIfExists((uint)3, lparams);
+						model.setMatrixIfExists(3, lparams);
 						
-						model.setParamIfExists((uint)5, light.lin_falloff); model.setParamIfExists((uint)6, light.quad_falloff);
+						model.setParamIfExists(5, light.lin_falloff); model.setParamIfExists(6, light.quad_falloff);
 						
 						anyLightActive = true;
 					}
@@ -44,23 +44,23 @@ namespace Syvidor.Demo
 											 0, 0, 0, System.Math.Max(color.z, ambient.z),
 											 1, color.w, 
 											 1, color.w);
-					model.setMatrixIfExists((uint)3, lparams);
+					model.setMatrixIfExists(3, lparams);
 					
-					model.setParamIfExists((uint)5, 0f); model.setParamIfExists((uint)6, 0f);
+					model.setParamIfExists(5, 0f); model.setParamIfExists(6, 0f);
 				}
 				
-				model.setParamIfExists((uint)0, reflection.x);
-				model.setParamIfExists((uint)1, reflection.y);
-				model.setParamIfExists((uint)2, reflection.z);
-				model.setParamIfExists((uint)3, reflection.w);
+				model.setParamIfExists(0, reflection.x);
+				model.setParamIfExists(1, reflection.y);
+				model.setParamIfExists(2, reflection.z);
+				model.setParamIfExists(3, reflection.w);
 				
-				model.setParamIfExists((uint)4, shadow);
+				model.setParamIfExists(4, shadow);
 				
-				model.setParamIfExists((uint)7, morphProgress);
+				model.setParamIfExists(7, morphProgress);
 				
-				model.setParamIfExists((uint)8, toonShading);
+				model.setParamIfExists(8, toonShading);
 				
-				model.setParamIfExists ((uint)9, rendercontext.globalAmbient);
+				model.setParamIfExists (9, rendercontext.globalAmbient);
 				
 				// The key indices live on the mesh, so they are set again before every draw.
 				model.mesh.setPrimaryKeyIndex(morphPrimaryKeyIndex);

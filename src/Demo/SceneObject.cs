@@ -96,8 +96,8 @@ namespace Syvidor.Demo
 
 					cameraquad.tex = new Texture[1] {environmentTex};
 					cameraquad.shader = Jco.Resources.GetShader("blit");
-					cameraquad.setParam ((uint)0, 1.0f);
-					cameraquad.setParam ((uint)1, 1.0f);
+					cameraquad.setParam (0, 1.0f);
+					cameraquad.setParam (1, 1.0f);
 					cameraquad.render();
 				} else {
 					targetFbo.clear(clearVal, clearVal, clearVal, 1);
@@ -213,8 +213,8 @@ namespace Syvidor.Demo
 			
 			cameraquad.tex = new Texture[2] {shadowTex, depthFbo.colorTexture};
 			cameraquad.shader = Jco.Resources.GetShader("volumelight");
-			cameraquad.setMatrix((uint)0, server_mmatrix);
-			cameraquad.setMatrix((uint)1, server_pmatrix);
+			cameraquad.setMatrix(0, server_mmatrix);
+			cameraquad.setMatrix(1, server_pmatrix);
 			
 			bool anyLightActive = false;
 			
@@ -227,19 +227,19 @@ namespace Syvidor.Demo
 											 pos[13], light.color.y, 0, 0,
 											 pos[14], light.color.z, 0, 0,
 											 1, light.color.w, 0, 0);
-					cameraquad.setMatrixIfExists((uint)2, lparams);
+					cameraquad.setMatrixIfExists(2, lparams);
 					
-					cameraquad.setParamIfExists((uint)0, light.lin_falloff); cameraquad.setParamIfExists((uint)1, light.quad_falloff);
+					cameraquad.setParamIfExists(0, light.lin_falloff); cameraquad.setParamIfExists(1, light.quad_falloff);
 					
 					anyLightActive = true;
 				}
 			}
 			
 			if (anyLightActive) {
-				cameraquad.setParamIfExists((uint)2, intensity);
-				cameraquad.setParamIfExists((uint)3, stepSize);
-				cameraquad.setParamIfExists((uint)4, zBias);
-				cameraquad.setParamIfExists((uint)5, offset);
+				cameraquad.setParamIfExists(2, intensity);
+				cameraquad.setParamIfExists(3, stepSize);
+				cameraquad.setParamIfExists(4, zBias);
+				cameraquad.setParamIfExists(5, offset);
 				
 				cameraquad.render();
 			}
@@ -254,8 +254,8 @@ namespace Syvidor.Demo
 		public void RenderEnvironment(Texture cubeMapTex) {
 			cameraquad.tex = new Texture[1] {cubeMapTex};
 			cameraquad.shader = Jco.Resources.GetShader("environment");
-			cameraquad.setMatrix((uint)0, active_camera.mmatrix);
-			cameraquad.setMatrix((uint)1, this.rendercontext.pmatrix);
+			cameraquad.setMatrix(0, active_camera.mmatrix);
+			cameraquad.setMatrix(1, this.rendercontext.pmatrix);
 			cameraquad.render();
 		}
 	}

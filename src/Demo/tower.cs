@@ -1227,7 +1227,7 @@ namespace Syvidor.Demo
             List<SceneNode> nodes = new List<SceneNode> { cam0, cam1, cam2, cam3, cam4, cam5, cam6, cam7, cam8, cam9, cam10, cam11, cam12, cam13, cam14, cam15 };
             // One animator instance is created here and shared by all sixteen cameras. The
             // products 5.0f * 0.001f evaluate to 0.005, and 0.0f * 0.001f to 0.
-            camSpassel = Jco.NewAnimatorSpasselC2(1.0f, 1.0f, 0.0f, 5.0f * (float)0.001f, 5.0f * (float)0.001f, 5.0f * (float)0.001f, 0.0f * (float)0.001f, 0.1f, 0.1f, 0.9f, 0.9f);
+            camSpassel = Jco.NewAnimatorSpasselC2(1.0f, 1.0f, 0.0f, 5.0f * 0.001f, 5.0f * 0.001f, 5.0f * 0.001f, 0.0f * 0.001f, 0.1f, 0.1f, 0.9f, 0.9f);
             foreach (var cam in nodes)
             {
                 // Every camera gets the animator, so whichever camera the cam input selects
@@ -1260,7 +1260,7 @@ namespace Syvidor.Demo
                 // An out-of-range selection snaps to the nearest end: 20 picks cam15 and -3 picks
                 // cam0. The same clamp is repeated before rendering and reads the same input, so
                 // both blocks always pick the same node within one call.
-                var index = Clamp((int)inputs.Get<int>("cam"), 0, cameras.Length - 1);
+                var index = Clamp(inputs.Get<int>("cam"), 0, cameras.Length - 1);
                 var cam = cameras[index];
 
                 #region camera_controller
@@ -1300,7 +1300,7 @@ namespace Syvidor.Demo
                 // The counter advances once per rendered frame, before Update and Render run.
                 // Frames skipped by the early return do not count.
                 root.rendercontext.frame_index++;
-                root.Update((double)gdt);
+                root.Update(gdt);
             }
             #endregion update_root_node_state
             #region kaiser_screens
@@ -1319,7 +1319,7 @@ namespace Syvidor.Demo
             }
             #endregion kaiser_screens
             {
-                var index = Clamp((int)inputs.Get<int>("cam"), 0, cameras.Length - 1);
+                var index = Clamp(inputs.Get<int>("cam"), 0, cameras.Length - 1);
                 var cam = cameras[index];
                 // Setting the camera immediately before RenderSceneTo means the frame is drawn
                 // through the node whose position was written above.
