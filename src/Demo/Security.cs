@@ -613,30 +613,30 @@ namespace Syvidor.Demo
 
 			curArmRotDelta = curArmRotDelta * armsrSmootherRel + (1f - armsrSmootherRel) * armsDelta;
 
-			float rrangea1 = (float)(character1ArmRot + curArmRotDelta);
+			float newArmRot = character1ArmRot + curArmRotDelta;
 
 			if (curChar != 2)
 			{
-				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_l_001"].rot.z = -rrangea1;
-				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_l_001"].children["geo_earboy_arm_l_002"].rot.z = -rrangea1;
-				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_l_001"].children["geo_earboy_arm_l_002"].children["geo_earboy_arm_l_003"].rot.z = -rrangea1;
+				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_l_001"].rot.z = -newArmRot;
+				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_l_001"].children["geo_earboy_arm_l_002"].rot.z = -newArmRot;
+				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_l_001"].children["geo_earboy_arm_l_002"].children["geo_earboy_arm_l_003"].rot.z = -newArmRot;
 
-				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].rot.z = rrangea1;
-				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].children["geo_earboy_arm_r_002"].rot.z = rrangea1;
-				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].children["geo_earboy_arm_r_002"].children["geo_earboy_arm_r_003"].rot.z = rrangea1;
+				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].rot.z = newArmRot;
+				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].children["geo_earboy_arm_r_002"].rot.z = newArmRot;
+				curCharNode.children["geo_earboy_body"].children["geo_earboy_arm_r_001"].children["geo_earboy_arm_r_002"].children["geo_earboy_arm_r_003"].rot.z = newArmRot;
 			}
 			else
 			{
 				// Kevin buzzbody motion
-				curCharNode.children["kevinScaler"].children["arm_L"].rot.x = rrangea1;
-				curCharNode.children["kevinScaler"].children["arm_R"].rot.x = rrangea1 * -1;
+				curCharNode.children["kevinScaler"].children["arm_L"].rot.x = newArmRot;
+				curCharNode.children["kevinScaler"].children["arm_R"].rot.x = newArmRot * -1;
 
-				float dista = inputs.Get<float>("curcharoffset");
+				float charOffset = inputs.Get<float>("curcharoffset");
 
 				// Past 226 Kevin shifts sideways. For example, 235 gives (235 - 226) * 0.11111131,
 				// about 1.0.
-				if (dista > 226f)
-					curCharNode.pos.x = (dista - 226f) * 0.11111131f;
+				if (charOffset > 226f)
+					curCharNode.pos.x = (charOffset - 226f) * 0.11111131f;
 				else
 					curCharNode.pos.x = 0f;
 			}
@@ -658,11 +658,11 @@ namespace Syvidor.Demo
 			kevinHeadSmoother.trz = inputs.Get<float>("khead_rz");
 
 			// Eye inputs are in degrees; 0.017453292 is π/180.
-			kevin.children["head"].children["eye_L"].rot.y = (float)(inputs.Get<float>("keyes_y") * 0.017453292f);
-			kevin.children["head"].children["eye_R"].rot.y = (float)(inputs.Get<float>("keyes_y") * 0.017453292f);
+			kevin.children["head"].children["eye_L"].rot.y = inputs.Get<float>("keyes_y") * 0.017453292f;
+			kevin.children["head"].children["eye_R"].rot.y = inputs.Get<float>("keyes_y") * 0.017453292f;
 
-			kevin.children["head"].children["eye_L"].rot.x = (float)(inputs.Get<float>("keyes_x") * 0.017453292f);
-			kevin.children["head"].children["eye_R"].rot.x = (float)(inputs.Get<float>("keyes_x") * 0.017453292f);
+			kevin.children["head"].children["eye_L"].rot.x = inputs.Get<float>("keyes_x") * 0.017453292f;
+			kevin.children["head"].children["eye_R"].rot.x = inputs.Get<float>("keyes_x") * 0.017453292f;
 
 			// Safe upper bound because Execute returned earlier when cameras is empty.
 			int curCam = Clamp(inputs.Get<int>("cam"), 0, cameras.Length - 1);
@@ -684,15 +684,15 @@ namespace Syvidor.Demo
 			// not by camShake, so the shake dies out once punch holds steady.
 			curShakeDelta = curShakeDelta * camShakeSmootherRel + (1f - camShakeSmootherRel) * shakeDelta;
 
-			float shakeAmt = (float)(cameraShake + curShakeDelta);
+			float shakeAmt = cameraShake + curShakeDelta;
 
 			camShake = shakeAmt;
 
 			// The sign pattern flips one axis per punch value: 0 flips x, 1 flips z, 2 flips y. A
 			// negative punch gives a negative remainder, which matches none of them.
-			cameras[curCam].rot.x = (float)(curShakeDelta * 0.1f * (inputs.Get<int>("punch") % 3 == 0 ? -1f : 1f));
-			cameras[curCam].rot.y = (float)(curShakeDelta * 0.1f * ((inputs.Get<int>("punch") + 1) % 3 == 0 ? -1f : 1f));
-			cameras[curCam].rot.z = (float)(curShakeDelta * 0.1f * ((inputs.Get<int>("punch") + 2) % 3 == 0 ? -1f : 1f));
+			cameras[curCam].rot.x = curShakeDelta * 0.1f * (inputs.Get<int>("punch") % 3 == 0 ? -1f : 1f);
+			cameras[curCam].rot.y = curShakeDelta * 0.1f * ((inputs.Get<int>("punch") + 1) % 3 == 0 ? -1f : 1f);
+			cameras[curCam].rot.z = curShakeDelta * 0.1f * ((inputs.Get<int>("punch") + 2) % 3 == 0 ? -1f : 1f);
 
 			root.rendercontext.frame_index += 1;
 			root.Update(dTime);
